@@ -19,6 +19,7 @@ namespace OverclockingMod.OreSorting {
     /// 矿石分拣机超频面板
     /// 在分拣机 Inspector 窗口中添加超频面板
     /// </summary>
+    [HarmonyPatch]
     static class OreSortingInspectorPatch {
         public static void ApplyPatches(Harmony harmony) {
             try {

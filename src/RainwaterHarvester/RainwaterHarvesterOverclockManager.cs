@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 
-namespace OverclockingMod.RainwaterHarvester;
+namespace OverclockingMod.RainwaterHarvesterLegacy;
 
 /// <summary>
 /// Per-building speed rates for rainwater harvesters, held in memory and keyed by entity id. Unset
