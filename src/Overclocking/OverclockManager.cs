@@ -52,7 +52,7 @@ public static class OverclockManager {
     // Tracks original buffer capacities per machine for scaling
     private static Dict<EntityId, Dict<ProductProto, Quantity>> s_originalBufferCapacities = new();
 
-    // Set once a save has been loaded; prototype defaults are only applied after that.
+    // Set once the load step has run, with or without a save file; prototype defaults are only applied after that.
     private static bool s_isSaveLoaded = false;
 
     public static IReadOnlyDictionary<EntityId, Percent> OverclockDict => s_overclockDict;
@@ -69,7 +69,7 @@ public static class OverclockManager {
     }
 
     /// <summary>
-    /// Called after a save is loaded: enables applying prototype defaults and resets
+    /// Called once the load step has run, with or without a save file: enables applying prototype defaults and resets
     /// the tracking of entities that already received them.
     /// </summary>
     public static void MarkSaveLoaded() {
@@ -407,12 +407,12 @@ public static class OverclockManager {
 
     /// <summary>
     /// Apply the prototype's default overclock settings and toggle states to a machine, once per entity.
-    /// Does nothing until a save has been loaded (see s_isSaveLoaded).
+    /// Does nothing until the load step has run (see s_isSaveLoaded).
     /// </summary>
     public static void ApplyDefaultToMachine(Machine machine) {
         if (machine == null) return;
-        // Skipped until a save is loaded, so machines created during loading keep whatever rates
-        // were stored for them.
+        // Skipped until the load step has run, so machines created during loading keep whatever
+        // rates were stored for them.
         if (!s_isSaveLoaded) return;
 
         // Only apply defaults once per entity

@@ -341,9 +341,6 @@ namespace OverclockingMod.SaveSystem
                     Log.Warning($"[OverclockingMod] Apply: 集水器 EntityId={kvp.Key} 未找到，跳过");
                 }
             }
-
-            // Called after every category has been applied, whether or not any entity matched.
-            OverclockManager.MarkSaveLoaded();
         }
 
         /// <summary>
@@ -485,6 +482,9 @@ namespace OverclockingMod.SaveSystem
                 {
                     Log.Info("[OverclockingMod] No save file found, skipping load");
                 }
+                // Called once the load step has run, whether or not a file was found or any entity
+                // matched, so prototype defaults reach new machines in a game without a save file.
+                OverclockManager.MarkSaveLoaded();
             }
             catch (Exception ex)
             {

@@ -355,16 +355,18 @@ namespace Mafi.Core.Factory.WellPumps
         public ProductProto ProductToMine { get; }
         public Quantity QuantityLeftToMine { get; private set; }
         public Quantity CapacityOfMine { get; }
+        /// <summary>The speed the well itself allows.</summary>
+        internal Percent WellSpeed { get; set; } = Percent.Hundred;
 
         internal override bool takeNewWork(RecipeProto recipe) => TryGetNewWork();
 
-        /// <summary>Takes one unit from the reserve and runs at the well's own speed.</summary>
+        /// <summary>Takes one unit from the reserve and runs at the speed the well allows.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool TryGetNewWork()
         {
             if (!QuantityLeftToMine.IsPositive) return false;
             QuantityLeftToMine = new Quantity(QuantityLeftToMine.Value - 1);
-            SetBaseSpeedFactor(Percent.Hundred);
+            SetBaseSpeedFactor(WellSpeed);
             return true;
         }
     }

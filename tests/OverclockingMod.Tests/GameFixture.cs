@@ -3,6 +3,8 @@ using System.IO;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
+using Mafi.Core.Entities.Animations;
+using Mafi.Core.Factory.Machines;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Hosting;
@@ -27,13 +29,22 @@ namespace OverclockingModTests
         {
             ModFolder = Path.Combine(Root, "mod");
             Directory.CreateDirectory(ModFolder);
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            // The user's application data must exist, or the runtime reports no such folder.
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
             GameSavesFolder = Path.Combine(Root, "config", "Captain of Industry", "Saves");
             Host = GameHost.Start(ModFolder, "My:Game", false, m => new OverclockingMod.OverclockingMod(m), m => new OtherMod(m));
         }
 
         public IMod Mod => Host.Mods[0];
+
+        /// <summary>A machine type like the stand-in's smelter, under its own id, so that defaults set for it stay in one test.</summary>
+        public MachineProto NewSmelterType(string id, int animationTicks = 1200, AnimationWithPauseParams.FillAnimationMode mode = AnimationWithPauseParams.FillAnimationMode.FullAnimation)
+        {
+            var s = Host.Protos.Smelter;
+            return new MachineProto(id, s.ConsumedPowerPerTick, s.ComputingConsumed, s.Costs, s.Recipes, s.InputBuffers, s.OutputBuffers, s.BoostCost,
+                new AnimationWithPauseParams(mode, Duration.FromTicks(animationTicks)));
+        }
     }
 
     [CollectionDefinition("Game")]
