@@ -58,6 +58,12 @@ namespace OverclockingMod.HarmonyPatches
                     return true;
                 }
 
+                // Rates above the configured safe multiplier are only warned about.
+                if (AnimationFixConfigManager.IsOverSafeThreshold((int)speedFactor.ToFloat()))
+                {
+                    Mafi.Log.Warning($"[OverclockingMod] 机器 {machine.Id} 的超频倍率 {speedFactor} 超过安全倍率 {AnimationFixConfigManager.Config.MaxSafeOverclockMultiplier}x");
+                }
+
                 // 获取动画参数（使用反射，因为它是内部字段）
                 AnimationWithPauseParams animParams = null;
                 try
@@ -107,6 +113,11 @@ namespace OverclockingMod.HarmonyPatches
                 {
                     adjustedSpeed = Percent.Hundred;
                 }
+                // With LimitAnimationSpeed on, the speed is capped at MaxAnimationSpeedPercent.
+                if (AnimationFixConfigManager.Config.LimitAnimationSpeed && adjustedSpeed > AnimationFixConfigManager.Config.GetMaxAnimationSpeed())
+                {
+                    adjustedSpeed = AnimationFixConfigManager.Config.GetMaxAnimationSpeed();
+                }
 
                 // 修改 BaseSpeed 字段
                 var baseSpeedField = AccessTools.Field(typeof(AnimationWithPauseParams), "BaseSpeed");
@@ -115,6 +126,10 @@ namespace OverclockingMod.HarmonyPatches
                     // This writes into the shared params object rather than a per-start copy, so
                     // the new BaseSpeed persists for later starts that use the same params.
                     baseSpeedField.SetValue(animParams, adjustedSpeed);
+                    if (AnimationFixConfigManager.Config.LogDetails)
+                    {
+                        Mafi.Log.Info($"[OverclockingMod] 机器 {machine.Id} 动画速度: {adjustedSpeed}（超频 {speedFactor}，处理时间 {processMs} ticks）");
+                    }
                 }
             }
             catch (Exception ex)
