@@ -37,9 +37,8 @@ namespace OverclockingModTests
         private Percent AnimationSpeedAt(int step, int animationTicks = 1200, AnimationWithPauseParams.FillAnimationMode mode = AnimationWithPauseParams.FillAnimationMode.FullAnimation)
         {
             var type = m_game.NewSmelterType("Animated " + ++m_types, animationTicks, mode);
-            var machine = m_host.AddMachine(type);
-            m_host.Open(machine);
-            m_host.Drag(m_host.Find<EdictSlider>(), step);
+            var machine = m_host.Opened(m_host.AddMachine(type));
+            m_host.DragSlider(step);
             m_lastMachine = machine;
             m_host.Tick();
             Assert.Equal(1, machine.Animation.StartCount);
@@ -49,14 +48,8 @@ namespace OverclockingModTests
         private Machine m_lastMachine;
 
         /// <summary>What the action logged about the machine it overclocked; other machines of the game tick too.</summary>
-        private string Logged(Action action)
-        {
-            var output = Console.Out;
-            var captured = new StringWriter();
-            Console.SetOut(captured);
-            try { action(); } finally { Console.SetOut(output); }
-            return string.Join("\n", captured.ToString().Split('\n').Where(l => l.Contains($"机器 {m_lastMachine.Id} ")));
-        }
+        private string Logged(Action action) =>
+            string.Join("\n", PlayerSteps.Logged(action).Split('\n').Where(l => l.Contains($"机器 {m_lastMachine.Id} ")));
 
         [Fact]
         public void AnimationOfAnOverclockedMachineSpeedsUpToItsProcess()

@@ -19,14 +19,8 @@ namespace OverclockingModTests
         private Percent Yield => m_host.FarmYield.Value;
         private int ModifiersOf(Farm farm) => m_host.FarmYield.Modifiers.Count(m => m.Name.EndsWith("_" + farm.Id));
 
-        private Farm OpenNewFarm(FarmProto type = null)
-        {
-            var farm = m_host.AddFarm(type);
-            m_host.Open(farm);
-            return farm;
-        }
-
-        private void DragSlider(int step) => m_host.Drag(m_host.Find<EdictSlider>(), step);
+        private Farm OpenNewFarm(FarmProto type = null) => m_host.Opened(m_host.AddFarm(type));
+        private void DragSlider(int step) => m_host.DragSlider(step);
 
         [Fact]
         public void EachOverclockedFarmAddsItsOwnYieldBonus()

@@ -3,11 +3,13 @@ using System.IO;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
+using Mafi.Core.Entities;
 using Mafi.Core.Entities.Animations;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Hosting;
+using Mafi.Unity.Ui.Library;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,6 +46,30 @@ namespace OverclockingModTests
             var s = Host.Protos.Smelter;
             return new MachineProto(id, s.ConsumedPowerPerTick, s.ComputingConsumed, s.Costs, s.Recipes, s.InputBuffers, s.OutputBuffers, s.BoostCost,
                 new AnimationWithPauseParams(mode, Duration.FromTicks(animationTicks)));
+        }
+    }
+
+    /// <summary>A player's steps that every test takes.</summary>
+    public static class PlayerSteps
+    {
+        /// <summary>Opens the entity's inspector and hands the entity back.</summary>
+        public static T Opened<T>(this GameHost host, T entity) where T : IEntity
+        {
+            host.Open(entity);
+            return entity;
+        }
+
+        /// <summary>Drags the open inspector's overclock slider to the step.</summary>
+        public static void DragSlider(this GameHost host, int step) => host.Drag(host.Find<EdictSlider>(), step);
+
+        /// <summary>What the game's log printed while the action ran.</summary>
+        public static string Logged(Action action)
+        {
+            var output = Console.Out;
+            var captured = new StringWriter();
+            Console.SetOut(captured);
+            try { action(); } finally { Console.SetOut(output); }
+            return captured.ToString();
         }
     }
 

@@ -17,8 +17,7 @@ namespace OverclockingModTests
 
         private Machine OpenNewMachine()
         {
-            var machine = m_host.AddMachine();
-            m_host.Open(machine);
+            var machine = m_host.Opened(m_host.AddMachine());
             m_host.Ui.OpenRecipePicker?.Close();
             return machine;
         }

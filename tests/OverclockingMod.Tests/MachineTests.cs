@@ -20,14 +20,8 @@ namespace OverclockingModTests
         public MachineTests(GameFixture game) { m_host = game.Host; m_game = game; }
         private readonly GameFixture m_game;
 
-        private Machine OpenNewMachine(MachineProto proto = null)
-        {
-            var machine = m_host.AddMachine(proto);
-            m_host.Open(machine);
-            return machine;
-        }
-
-        private void DragSlider(int step) => m_host.Drag(m_host.Find<EdictSlider>(), step);
+        private Machine OpenNewMachine(MachineProto proto = null) => m_host.Opened(m_host.AddMachine(proto));
+        private void DragSlider(int step) => m_host.DragSlider(step);
         private void Type(string text) => m_host.Submit(m_host.Find<TextField>("Exact Value"), text);
         private void Click(string toggleLabel) => m_host.Click(m_host.Find<Toggle>(toggleLabel));
         private static int[] Capacities(Machine m) => m.InputBuffers.Concat(m.OutputBuffers).Select(b => b.Capacity.Value).ToArray();
@@ -190,19 +184,15 @@ namespace OverclockingModTests
         [Fact]
         public void OverclockedWellPumpKeepsItsRateWhenItTakesNewWork()
         {
-            var pump = m_host.AddWellPump();
-            pump.WellSpeed = 80.Percent();
-            m_host.Open(pump);
-            DragSlider(1);
-            m_host.Tick();
-            Assert.Equal(200.Percent(), pump.SpeedFactor);
-
-            var other = m_host.AddWellPump();
-            other.WellSpeed = 80.Percent();
-            m_host.Open(other);
-            DragSlider(0);
-            m_host.Tick();
-            Assert.Equal(80.Percent(), other.SpeedFactor);
+            foreach (var (step, speed) in new[] { (1, 200), (0, 80) })
+            {
+                var pump = m_host.AddWellPump();
+                pump.WellSpeed = 80.Percent();
+                m_host.Open(pump);
+                DragSlider(step);
+                m_host.Tick();
+                Assert.Equal(speed.Percent(), pump.SpeedFactor);
+            }
         }
     }
 }

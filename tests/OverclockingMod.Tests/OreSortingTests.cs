@@ -25,14 +25,8 @@ namespace OverclockingModTests
         private static int Workers(OreSortingPlant p) => ((IEntityWithWorkers)p).WorkersNeeded;
         private static MaintenanceCosts Maintenance(OreSortingPlant p) => ((IMaintainedEntity)p).MaintenanceCosts;
         private void Click(string toggleLabel) => m_host.Click(m_host.Find<Toggle>(toggleLabel));
-        private void DragSlider(int step) => m_host.Drag(m_host.Find<EdictSlider>(), step);
-
-        private OreSortingPlant OpenNewPlant(OreSortingPlantProto type = null)
-        {
-            var plant = m_host.AddOreSortingPlant(type);
-            m_host.Open(plant);
-            return plant;
-        }
+        private void DragSlider(int step) => m_host.DragSlider(step);
+        private OreSortingPlant OpenNewPlant(OreSortingPlantProto type = null) => m_host.Opened(m_host.AddOreSortingPlant(type));
 
         [Fact]
         public void PanelInTheGamesInspectorOverclocksThePlant()

@@ -15,14 +15,8 @@ namespace OverclockingModTests
         private readonly GameHost m_host;
         public RainwaterHarvesterTests(GameFixture game) { m_host = game.Host; }
 
-        private RainwaterHarvester OpenNewHarvester(RainwaterHarvesterProto type = null)
-        {
-            var harvester = m_host.AddRainwaterHarvester(type);
-            m_host.Open(harvester);
-            return harvester;
-        }
-
-        private void DragSlider(int step) => m_host.Drag(m_host.Find<EdictSlider>(), step);
+        private RainwaterHarvester OpenNewHarvester(RainwaterHarvesterProto type = null) => m_host.Opened(m_host.AddRainwaterHarvester(type));
+        private void DragSlider(int step) => m_host.DragSlider(step);
 
         [Fact]
         public void OverclockedHarvesterCollectsAndStoresMoreWater()

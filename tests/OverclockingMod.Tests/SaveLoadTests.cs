@@ -26,7 +26,6 @@ namespace OverclockingModTests
         private string ModCopy => Path.Combine(m_game.ModFolder, "saves", "My_Game.json");
         private string GameCopy => Path.Combine(m_game.GameSavesFolder, "My_Game", "OverclockingMod.json");
 
-        private void Drag(int step) => m_host.Drag(m_host.Find<EdictSlider>(), step);
 
         private static string File1(string machineRates, string farmRates = "", string powerEnabled = "") =>
             "{\n  \"machines\": {\n    \"clockRates\": {" + machineRates + "},\n    \"powerEnabled\": {" + powerEnabled + "}\n  },\n" +
@@ -35,20 +34,16 @@ namespace OverclockingModTests
         [Fact]
         public void SavedRatesAndTogglesComeBackWhenTheGameIsLoaded()
         {
-            var machine = m_host.AddMachine();
-            m_host.Open(machine);
-            Drag(3);
+            var machine = m_host.Opened(m_host.AddMachine());
+            m_host.DragSlider(3);
             m_host.Click(m_host.Find<Toggle>("Power"));
-            var farm = m_host.AddFarm();
-            m_host.Open(farm);
-            Drag(2);
-            var plant = m_host.AddOreSortingPlant();
-            m_host.Open(plant);
-            Drag(1);
+            var farm = m_host.Opened(m_host.AddFarm());
+            m_host.DragSlider(2);
+            var plant = m_host.Opened(m_host.AddOreSortingPlant());
+            m_host.DragSlider(1);
             m_host.Click(m_host.Find<Toggle>("Workers"));
-            var harvester = m_host.AddRainwaterHarvester();
-            m_host.Open(harvester);
-            Drag(4);
+            var harvester = m_host.Opened(m_host.AddRainwaterHarvester());
+            m_host.DragSlider(4);
 
             m_host.Save();
             foreach (var file in new[] { ModCopy, GameCopy })
@@ -99,17 +94,14 @@ namespace OverclockingModTests
             m_host.Save();
             File.WriteAllText(GameCopy, File1($"\"{farm.Id}\":500,\"99999\":500,\"{machine.Id}\":400", $"\"99998\":300,\"{plant.Id}\":300,\"{farm.Id}\":200"));
 
-            var output = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { m_host.Load(); } finally { Console.SetOut(output); }
+            string log = PlayerSteps.Logged(m_host.Load);
 
             Assert.Equal(400.Percent(), machine.SpeedFactor);
             Assert.True(OverclockManager.GetPowerEnabled(machine.Id));
             Assert.True(OverclockManager.GetWorkersEnabled(machine.Id));
             Assert.Equal(200.Percent(), FarmOverclockManager.GetOverclockRate(farm.Id));
             Assert.False(FarmOverclockManager.OverclockDict.ContainsKey(plant.Id));
-            var warnings = log.ToString().Split('\n').Where(l => l.StartsWith("[Warning]")).ToArray();
+            var warnings = log.Split('\n').Where(l => l.StartsWith("[Warning]")).ToArray();
             Assert.Contains(warnings, l => l.Contains($"EntityId={farm.Id} "));
             Assert.Contains(warnings, l => l.Contains("EntityId=99999 "));
             Assert.DoesNotContain(warnings, l => l.Contains("99998") || l.Contains($"EntityId={plant.Id} "));

@@ -14,12 +14,7 @@ namespace OverclockingModTests
         private readonly GameHost m_host;
         public SettlementBufferTests(GameFixture game) { m_host = game.Host; }
 
-        private SettlementServiceModule OpenNewModule(SettlementServiceModuleProto type = null)
-        {
-            var module = m_host.AddSettlementModule(type);
-            m_host.Open(module);
-            return module;
-        }
+        private SettlementServiceModule OpenNewModule(SettlementServiceModuleProto type = null) => m_host.Opened(m_host.AddSettlementModule(type));
 
         private void Type(string text) => m_host.Submit(m_host.Find<TextField>(), text);
 
