@@ -64,9 +64,9 @@ namespace Mafi.Collections
         private T[] m_items = new T[4];
         public int Count { get; private set; }
         public bool IsNotEmpty => Count > 0;
-        public T this[int index] => m_items[index];
+        internal T this[int index] => m_items[index];
 
-        public void Add(T item)
+        internal void Add(T item)
         {
             if (Count == m_items.Length) Array.Resize(ref m_items, Count * 2);
             m_items[Count++] = item;

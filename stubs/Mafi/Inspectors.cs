@@ -109,7 +109,6 @@ namespace Mafi.Unity.Ui.Library
         public Display MinDigits(int digits) => this;
         public void Value(Percent value) => m_value = value.ToString();
         public void Value(Quantity value) => m_value = value.ToString();
-        internal string Shows => m_value;
         internal override string Line => m_value;
     }
 
@@ -150,7 +149,6 @@ namespace Mafi.Unity.Ui.Library
             m_capacity = capacity;
         }
         public void State(DisplayState state) => m_state = state;
-        internal DisplayState CurrentState => m_state;
         internal override string Line => $"{(m_product.HasValue ? m_product.Value.ToString() : "-")} {m_quantity}/{m_capacity} ({m_state})";
     }
 

@@ -187,7 +187,6 @@ namespace Mafi.Unity.UiToolkit.Library
         private LocStrFormatted m_title;
         internal PanelWithHeader() { Add(Body); }
         public Column Body { get; } = new Column();
-        internal string TitleText => m_title.ToString();
         public PanelWithHeader Title(LocStrFormatted title) { m_title = title; return this; }
         public PanelWithHeader Title(LocStrFormatted title, LocStrFormatted tooltip) => Title(title);
         public PanelWithHeader TitleTooltip(LocStrFormatted tooltip) => this;
@@ -257,7 +256,6 @@ namespace Mafi.Unity.UiToolkit.Library
         public Toggle OnValueChanged(Action<bool> onValueChanged) { m_onValueChanged = onValueChanged; return this; }
         public void Value(bool value) => m_value = value;
         public bool GetValue() => m_value;
-        internal string LabelText => m_label.ToString();
         /// <summary>A player's click: the value flips and the handler hears of it.</summary>
         internal void PlayerClick() { m_value = !m_value; m_onValueChanged?.Invoke(m_value); }
         internal override string Line => $"[{(m_value ? "x" : " ")}] {m_label}";
@@ -275,8 +273,6 @@ namespace Mafi.Unity.UiToolkit.Library
         public TextField OnEditEnd(Action<string> onEditEnd) { m_onEditEnd = onEditEnd; return this; }
         public void Text(string text) => m_text = text;
         public void SetValue(LocStrFormatted value) => m_text = value.ToString();
-        internal string LabelText => m_label.ToString();
-        internal string Value => m_text;
         /// <summary>A player types the text and presses Enter.</summary>
         internal void PlayerSubmit(string text) { m_text = text; m_onEditEnd?.Invoke(text); }
         internal override string Line => $"{m_label}: [{m_text}]";
@@ -289,7 +285,6 @@ namespace Mafi.Unity.UiToolkit.Library
         public ProgressBar StatePositive() { m_state = DisplayState.Positive; return this; }
         public void Value(Percent value) => m_value = value;
         public void State(DisplayState state) => m_state = state;
-        internal Percent BarValue => m_value;
         internal override string Line => $"bar {m_value} ({m_state})";
     }
 

@@ -212,8 +212,7 @@ namespace Mafi
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class GlobalDependencyAttribute : Attribute
     {
-        public GlobalDependencyAttribute(RegistrationMode mode, bool a = false, bool b = false) { Mode = mode; }
-        internal RegistrationMode Mode { get; }
+        public GlobalDependencyAttribute(RegistrationMode mode, bool a = false, bool b = false) { }
     }
 
     /// <summary>An event whose handlers are not saved with the game.</summary>

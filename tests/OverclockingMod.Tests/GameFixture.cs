@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
@@ -34,8 +35,9 @@ namespace OverclockingModTests
             // The user's application data must exist, or the runtime reports no such folder.
             Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
-            GameSavesFolder = Path.Combine(Root, "config", "Captain of Industry", "Saves");
             Host = GameHost.Start(ModFolder, "My:Game", false, m => new OverclockingMod.OverclockingMod(m), m => new OtherMod(m));
+            // The mod keeps its copy in the game's own folder under the user's application data.
+            GameSavesFolder = Path.Combine(Directory.GetDirectories(Path.Combine(Root, "config")).Single(), "Saves");
         }
 
         public IMod Mod => Host.Mods[0];

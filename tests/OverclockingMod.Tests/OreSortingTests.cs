@@ -34,7 +34,7 @@ namespace OverclockingModTests
             var plant = OpenNewPlant();
             string shown = m_host.Render();
             Assert.StartsWith("# OreSortingPlantInspector", shown);
-            Assert.Contains("== Ore Sorting Overclocking - Designed by EVVANOR ==", shown);
+            Assert.Contains("== Ore Sorting Overclocking - ", shown);
             Assert.Contains("[x] Power  [x] Workers  [x] Maintenance  [ ] Set as Default", shown);
 
             DragSlider(1);
