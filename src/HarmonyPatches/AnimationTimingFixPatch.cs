@@ -59,9 +59,10 @@ namespace OverclockingMod.HarmonyPatches
                 }
 
                 // Rates above the configured safe multiplier are only warned about.
+                AnimationFixConfig config = AnimationFixConfigManager.Config;
                 if (AnimationFixConfigManager.IsOverSafeThreshold((int)speedFactor.ToFloat()))
                 {
-                    Mafi.Log.Warning($"[OverclockingMod] 机器 {machine.Id} 的超频倍率 {speedFactor} 超过安全倍率 {AnimationFixConfigManager.Config.MaxSafeOverclockMultiplier}x");
+                    Mafi.Log.Warning($"[OverclockingMod] 机器 {machine.Id} 的超频倍率 {speedFactor} 超过安全倍率 {config.MaxSafeOverclockMultiplier}x");
                 }
 
                 // 获取动画参数（使用反射，因为它是内部字段）
@@ -114,9 +115,9 @@ namespace OverclockingMod.HarmonyPatches
                     adjustedSpeed = Percent.Hundred;
                 }
                 // With LimitAnimationSpeed on, the speed is capped at MaxAnimationSpeedPercent.
-                if (AnimationFixConfigManager.Config.LimitAnimationSpeed && adjustedSpeed > AnimationFixConfigManager.Config.GetMaxAnimationSpeed())
+                if (config.LimitAnimationSpeed && adjustedSpeed > config.GetMaxAnimationSpeed())
                 {
-                    adjustedSpeed = AnimationFixConfigManager.Config.GetMaxAnimationSpeed();
+                    adjustedSpeed = config.GetMaxAnimationSpeed();
                 }
 
                 // 修改 BaseSpeed 字段
@@ -126,7 +127,7 @@ namespace OverclockingMod.HarmonyPatches
                     // This writes into the shared params object rather than a per-start copy, so
                     // the new BaseSpeed persists for later starts that use the same params.
                     baseSpeedField.SetValue(animParams, adjustedSpeed);
-                    if (AnimationFixConfigManager.Config.LogDetails)
+                    if (config.LogDetails)
                     {
                         Mafi.Log.Info($"[OverclockingMod] 机器 {machine.Id} 动画速度: {adjustedSpeed}（超频 {speedFactor}，处理时间 {processMs} ticks）");
                     }
