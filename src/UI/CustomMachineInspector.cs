@@ -342,7 +342,7 @@ namespace OverclockingMod.UI
             addToFooter.BodyAdd((Action<Row>)(c => c.JustifyItemsSpaceBetween()), (UiComponent)this.boostBtn, (UiComponent)row1);
             scrollColumn.Add((UiComponent)panelFooterRow);
             this.AddPanelWithHeader((UiComponent)scrollColumn).Title((LocStrFormatted)Tr.Recipes).TitleTooltip((LocStrFormatted)Tr.Recipes__Tooltip);
-            int? levelToPreview = new int?(0);
+            int? levelToPreview = null;
             EdictSlider overclockSlider = null;
             Display floaterPowerLevel = null;
             Column sliderFloater = null;

@@ -58,6 +58,19 @@ namespace OverclockingModTests
         }
 
         [Fact]
+        public void InspectorOpenedForTheFirstTimeShowsTheRateSetBeforeIt()
+        {
+            var machine = m_host.AddMachine();
+            OverclockManager.SetOverclockRate(machine.Id, 1500.Percent());
+            // Dropping the inspectors makes the next opening create one that no slider drag has touched.
+            m_host.HotReload();
+            m_host.Open(machine);
+            string shown = m_host.Render();
+            Assert.Contains("Overclock Level  1500%  bar 50% (Positive)  slider 6/8 {Overclock Level:  1500%}", shown);
+            Assert.Contains("Exact Value: [1500%]", shown);
+        }
+
+        [Fact]
         public void RecipeProgressStopsAtTheRecipesDuration()
         {
             var machine = OpenNewMachine();
