@@ -123,9 +123,8 @@ namespace OverclockingMod.Overclocking {
                 pos = jsonContent.IndexOf(':', pos);
                 if (pos >= 0) {
                     string valueStr = jsonContent.Substring(pos + 1).Trim();
-                    // Only the text before the first comma is parsed, so a value that is last in
-                    // an object with a closing brace fails to parse and keeps its default.
-                    if (int.TryParse(valueStr.Split(',')[0].Trim(), out int value))
+                    // The number ends at the next comma, or at the closing brace when it is last.
+                    if (int.TryParse(valueStr.Split(',', '}')[0].Trim(), out int value))
                         s_config.MaxSafeOverclockMultiplier = value;
                 }
             }
@@ -135,7 +134,7 @@ namespace OverclockingMod.Overclocking {
                 pos = jsonContent.IndexOf(':', pos);
                 if (pos >= 0) {
                     string valueStr = jsonContent.Substring(pos + 1).Trim();
-                    if (int.TryParse(valueStr.Split(',')[0].Trim(), out int value))
+                    if (int.TryParse(valueStr.Split(',', '}')[0].Trim(), out int value))
                         s_config.MinPauseThresholdMs = value;
                 }
             }
@@ -165,7 +164,7 @@ namespace OverclockingMod.Overclocking {
                 pos = jsonContent.IndexOf(':', pos);
                 if (pos >= 0) {
                     string valueStr = jsonContent.Substring(pos + 1).Trim();
-                    if (int.TryParse(valueStr.Split(',')[0].Trim(), out int value))
+                    if (int.TryParse(valueStr.Split(',', '}')[0].Trim(), out int value))
                         s_config.MaxAnimationSpeedPercent = value;
                 }
             }

@@ -116,5 +116,12 @@ namespace OverclockingModTests
             Assert.True(config.LogDetails);
             Assert.False(File.Exists(ConfigFile()));
         }
+
+        [Fact]
+        public void NumberOfTheLastJsonKeyTakesEffect()
+        {
+            UseConfig("{\n  \"LimitAnimationSpeed\": true,\n  \"MaxAnimationSpeedPercent\": 500\n}\n", "animation_fix.json");
+            Assert.Equal(500.Percent(), AnimationSpeedAt(8));
+        }
     }
 }
