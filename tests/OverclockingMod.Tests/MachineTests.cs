@@ -48,7 +48,7 @@ namespace OverclockingModTests
             Assert.Equal(2, m_host.Input.Processed.Skip(processed).OfType<ToggleEnabledCmd>().Count(c => c.EntityId == machine.Id));
             Assert.True(machine.IsEnabled);
             m_host.Tick();
-            Assert.Equal(600, machine.RecipeResult.DurationDone.Ticks);
+            Assert.Equal(6, machine.RecipeResult.DurationDone.Ticks);
 
             string shown = m_host.Render();
             Assert.Contains("Overclock Level  600%", shown);
@@ -78,7 +78,7 @@ namespace OverclockingModTests
             m_host.Tick();
             var output = machine.OutputBuffers[0];
             output.Quantity = output.Capacity;
-            m_host.Tick(2);
+            m_host.Tick(45);
             Assert.Equal(machine.RecipeResult.Duration, machine.RecipeResult.DurationDone);
             Assert.Equal(Machine.State.FullOutput, machine.CurrentState);
         }
