@@ -229,9 +229,9 @@ namespace OverclockingMod.SaveSystem
             foreach (var kvp in OverclockManager.OverclockDict)
             {
                 int entityId = kvp.Key.Value;
-                // Scales to whole percent and truncates toward zero through float. For example,
-                // 1.255 can become 125 instead of 126.
-                int value = (int)(kvp.Value.ToFix32().ToFloat() * 100);
+                // Scales to whole percent and rounds to the nearest, so a float such as 1.0499999
+                // for 105% is stored as 105, not 104.
+                int value = (int)Math.Round(kvp.Value.ToFix32().ToFloat() * 100);
                 s_machineClockRates[entityId] = value;
             }
             
@@ -247,14 +247,14 @@ namespace OverclockingMod.SaveSystem
             foreach (var kvp in FarmOverclockManager.OverclockDict)
             {
                 int entityId = kvp.Key.Value;
-                int value = (int)(kvp.Value.ToFix32().ToFloat() * 100);
+                int value = (int)Math.Round(kvp.Value.ToFix32().ToFloat() * 100);
                 s_farmClockRates[entityId] = value;
             }
             
             foreach (var kvp in OreSortingOverclockManager.OverclockDict)
             {
                 int entityId = kvp.Key.Value;
-                int value = (int)(kvp.Value.ToFix32().ToFloat() * 100);
+                int value = (int)Math.Round(kvp.Value.ToFix32().ToFloat() * 100);
                 s_oreSortingClockRates[entityId] = value;
             }
             
@@ -268,7 +268,7 @@ namespace OverclockingMod.SaveSystem
             foreach (var kvp in RainwaterHarvesterOverclockManager.OverclockDict)
             {
                 int entityId = kvp.Key.Value;
-                int value = (int)(kvp.Value.ToFix32().ToFloat() * 100);
+                int value = (int)Math.Round(kvp.Value.ToFix32().ToFloat() * 100);
                 s_rainwaterHarvesterClockRates[entityId] = value;
             }
 

@@ -34,6 +34,8 @@ namespace OverclockingModTests
         [Fact]
         public void SavedRatesAndTogglesComeBackWhenTheGameIsLoaded()
         {
+            var typed = m_host.Opened(m_host.AddMachine());
+            m_host.Submit(m_host.Find<TextField>("Exact Value"), "105");
             var machine = m_host.Opened(m_host.AddMachine());
             m_host.DragSlider(3);
             m_host.Click(m_host.Find<Toggle>("Power"));
@@ -49,7 +51,7 @@ namespace OverclockingModTests
             foreach (var file in new[] { ModCopy, GameCopy })
             {
                 string json = File.ReadAllText(file);
-                foreach (var entry in new[] { $"\"{machine.Id}\":600", $"\"{machine.Id}\":false", $"\"{farm.Id}\":400", $"\"{plant.Id}\":200", $"\"{harvester.Id}\":800" })
+                foreach (var entry in new[] { $"\"{typed.Id}\":105", $"\"{machine.Id}\":600", $"\"{machine.Id}\":false", $"\"{farm.Id}\":400", $"\"{plant.Id}\":200", $"\"{harvester.Id}\":800" })
                     Assert.Contains(entry, json);
             }
 
