@@ -216,7 +216,7 @@ namespace OverclockingMod.Overclocking {
         }
 
         /// <summary>
-        /// 保存配置文件（键值对格式）
+        /// 保存配置文件（键值对格式；JSON 配置文件写回为 JSON）
         /// </summary>
         public static void SaveConfig() {
             try {
@@ -224,9 +224,8 @@ namespace OverclockingMod.Overclocking {
                     s_config = new AnimationFixConfig();
                 }
 
-                // The save goes to s_configPath, so when the JSON file was chosen it is
-                // overwritten with key=value text. The next load then fails the JSON parse and
-                // keeps the defaults.
+                // The save goes to s_configPath. When the JSON file was chosen it is written back
+                // as JSON, so the next load reads the same values.
                 string configDir = Path.GetDirectoryName(s_configPath);
                 if (!string.IsNullOrEmpty(configDir) && !Directory.Exists(configDir)) {
                     Directory.CreateDirectory(configDir);
@@ -257,11 +256,28 @@ namespace OverclockingMod.Overclocking {
                 sb.AppendLine("# 最大动画速度限制（百分比）");
                 sb.AppendLine($"MaxAnimationSpeedPercent={s_config.MaxAnimationSpeedPercent}");
                 
-                File.WriteAllText(s_configPath, sb.ToString());
+                bool isJson = Path.GetExtension(s_configPath).ToLower() == ".json";
+                File.WriteAllText(s_configPath, isJson ? JsonConfigText() : sb.ToString());
                 Log.Info("[OverclockingMod] 动画修正配置已保存");
             } catch (Exception ex) {
                 Log.Error($"[OverclockingMod] 保存动画修正配置失败: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// The config as a JSON object with the keys that LoadJsonConfig reads.
+        /// </summary>
+        private static string JsonConfigText() {
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("{");
+            sb.AppendLine($"  \"EnableAnimationFix\": {s_config.EnableAnimationFix.ToString().ToLower()},");
+            sb.AppendLine($"  \"MaxSafeOverclockMultiplier\": {s_config.MaxSafeOverclockMultiplier},");
+            sb.AppendLine($"  \"MinPauseThresholdMs\": {s_config.MinPauseThresholdMs},");
+            sb.AppendLine($"  \"LogDetails\": {s_config.LogDetails.ToString().ToLower()},");
+            sb.AppendLine($"  \"LimitAnimationSpeed\": {s_config.LimitAnimationSpeed.ToString().ToLower()},");
+            sb.AppendLine($"  \"MaxAnimationSpeedPercent\": {s_config.MaxAnimationSpeedPercent}");
+            sb.AppendLine("}");
+            return sb.ToString();
         }
 
         /// <summary>

@@ -115,6 +115,11 @@ namespace OverclockingModTests
             Assert.Equal(450, config.MaxAnimationSpeedPercent);
             Assert.True(config.LogDetails);
             Assert.False(File.Exists(ConfigFile()));
+
+            AnimationFixConfigManager.SaveConfig();
+            AnimationFixConfigManager.LoadConfig();
+            Assert.Equal(450, AnimationFixConfigManager.Config.MaxAnimationSpeedPercent);
+            Assert.True(AnimationFixConfigManager.Config.LogDetails);
         }
 
         [Fact]
