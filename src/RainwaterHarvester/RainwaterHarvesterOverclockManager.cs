@@ -43,13 +43,13 @@ public static class RainwaterHarvesterOverclockManager
         // Clamp to 1% - 3000% range
         clockRate = clockRate.Clamp(1.Percent(), 3000.Percent());
 
-        // The clamped rate is stored, so reads return the clamped value. A later call overwrites
-        // it.
-        s_overclockDict[harvester.Id] = clockRate;
-
         // Update harvester water collection rate and buffer capacity
         UpdateHarvesterWaterCollection(harvester, clockRate);
         UpdateHarvesterBufferCapacity(harvester, clockRate);
+
+        // The clamped rate is stored, so reads return the clamped value. A later call overwrites
+        // it. It is stored after the update, which still reads the rate applied before.
+        s_overclockDict[harvester.Id] = clockRate;
     }
 
     private static void UpdateHarvesterWaterCollection(Mafi.Core.Buildings.RainwaterHarvesters.RainwaterHarvester harvester, Percent clockRate)
@@ -72,8 +72,8 @@ public static class RainwaterHarvesterOverclockManager
 
         var baseWaterCollection = (PartialQuantity)waterCollectedPerDayField.GetValue(harvestingHelper);
 
-        // First, normalize by dividing 100% by the clock rate
-        var normalizedWater = baseWaterCollection.ScaledBy(100.Percent() / clockRate);
+        // First, normalize by dividing 100% by the clock rate applied so far
+        var normalizedWater = baseWaterCollection.ScaledBy(100.Percent() / GetOverclockRate(harvester));
         // Then apply new clock rate
         var scaledWater = normalizedWater.ScaledBy(clockRate);
         waterCollectedPerDayField.SetValue(harvestingHelper, scaledWater);

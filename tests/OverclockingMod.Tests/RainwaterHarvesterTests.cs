@@ -61,6 +61,17 @@ namespace OverclockingModTests
         }
 
         [Fact]
+        public void LegacyManagerScalesTheWaterFromTheRateAppliedBefore()
+        {
+            var harvester = m_host.AddRainwaterHarvester();
+            OverclockingMod.RainwaterHarvesterLegacy.RainwaterHarvesterOverclockManager.SetOverclockRate(harvester, 250.Percent());
+            Assert.Equal(12.5, harvester.WaterCollectedPerDayFullRain.Value);
+            OverclockingMod.RainwaterHarvesterLegacy.RainwaterHarvesterOverclockManager.SetOverclockRate(harvester, 400.Percent());
+            Assert.Equal(20, harvester.WaterCollectedPerDayFullRain.Value);
+            Assert.Equal(400, harvester.Capacity.Value);
+        }
+
+        [Fact]
         public void DefaultReachesHarvestersBuiltAfterItOnTheirFirstTick()
         {
             var type = new RainwaterHarvesterProto("Default harvester", new Quantity(100), new Quantity(5), m_host.Protos.Water);
