@@ -182,6 +182,8 @@ namespace OverclockingMod.SettlementBuffer
             {
                 if (entity != null)
                 {
+                    // Each module shown has its own prototype, so its default is captured anew.
+                    m_defaultCaptured = false;
                     // This must come before AddBufferControls, because the controls are only added
                     // when m_hasInputBuffer is set.
                     CaptureDefaultCapacities();
@@ -195,8 +197,8 @@ namespace OverclockingMod.SettlementBuffer
         /// </summary>
         private void CaptureDefaultCapacities()
         {
-            // Only the first entity seen sets m_defaultInputCapacity. Later entities keep that
-            // value, so Restore Default uses it for them too.
+            // The default is captured once per entity shown; the flag is cleared when the
+            // inspector moves to another entity.
             if (m_defaultCaptured)
                 return;
 

@@ -40,6 +40,11 @@ namespace OverclockingModTests
             m_host.Click(m_host.Find<ButtonIconText>("Restore Default"));
             Assert.Equal(200, module.InputProductCapacity.Value);
             Assert.Contains("Input Buffer  40  /  200  : [200]", m_host.Render());
+
+            var stall = OpenNewModule(new SettlementServiceModuleProto("Big stall", m_host.Protos.Food, new Quantity(300), null, Quantity.Zero, new PartialQuantity(3)));
+            Type("500");
+            m_host.Click(m_host.Find<ButtonIconText>("Restore Default"));
+            Assert.Equal(300, stall.InputProductCapacity.Value);
         }
 
         [Fact]
