@@ -16,6 +16,10 @@ namespace OverclockingMod.SettlementBuffer
     {
         public static void Initialize()
         {
+            // A new game starts without the custom sizes of the game before, whose entity ids it
+            // reuses.
+            foreach (EntityId entityId in System.Linq.Enumerable.ToArray(SettlementBufferManager.BufferSizes.Keys))
+                SettlementBufferManager.ClearAll(entityId);
         }
     }
 

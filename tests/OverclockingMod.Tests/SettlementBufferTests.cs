@@ -92,6 +92,12 @@ namespace OverclockingModTests
             SettlementBufferManager.ClearCustomSize(module.Id, food);
             module.InputBuffer.ForceNewCapacityTo(new Quantity(300));
             Assert.Equal(300, module.InputProductCapacity.Value);
+
+            // The mod's EarlyInit calls this when another game starts, whose buildings reuse these ids.
+            SettlementBufferManager.SetBufferSize(other.Id, food, new Quantity(777));
+            SettlementBufferHooks.Initialize();
+            other.InputBuffer.ForceNewCapacityTo(new Quantity(400));
+            Assert.Equal(400, other.InputProductCapacity.Value);
         }
     }
 }
