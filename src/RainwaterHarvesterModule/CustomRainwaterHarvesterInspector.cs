@@ -147,7 +147,7 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
         bottom.Add((UiComponent) this._setAsDefaultToggle);
         overclockPanel.Body.Add((UiComponent) bottom.PaddingLeftRight(10.pt()));
 
-        this.Observe<Percent>(() => RainwaterHarvesterOverclockManager.GetOverclockRate(this.Entity)).Do((Action<Percent>)(overclockRate =>
+        this.Observe<Percent>(() => RainwaterHarvesterOverclockManager.GetOverclockRate(this.Entity)).Observe<bool>(() => RainwaterHarvesterOverclockManager.IsDefaultSourceEntity(this.Entity)).Do((Action<Percent, bool>)((overclockRate, isDefaultSource) =>
         {
             // Rates that match no step fall back to step 0 (100%).
             int selectedStep = 0;
@@ -169,7 +169,7 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
             powerBar.Value(overclockRate / 3000.Percent());
             powerBar.State(overclockRate.IsPositive ? DisplayState.Positive : DisplayState.Muted);
             // Keeps the toggle in sync with the manager when the default source changes elsewhere.
-            this._setAsDefaultToggle.Value(RainwaterHarvesterOverclockManager.IsDefaultSourceEntity(this.Entity));
+            this._setAsDefaultToggle.Value(isDefaultSource);
         }));
     }
 }
