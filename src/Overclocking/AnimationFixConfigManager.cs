@@ -20,19 +20,17 @@ namespace OverclockingMod.Overclocking {
         /// </summary>
         public static AnimationFixConfig Config {
             get {
-                // Double-checked lazy load: the lock keeps two threads from loading at the same
-                // time.
-                if (s_config == null) {
-                    lock (s_lock) {
-                        if (s_config == null) {
-                            // If Initialize was never called, s_configPath is null. File.Exists
-                            // then returns false, and SaveConfig fails inside its own catch, so
-                            // defaults are used.
-                            LoadConfig();
-                        }
+                // Lazy load under the lock, which every read takes too: two threads never load at
+                // the same time, and no reader sees a config that a load is still filling in.
+                lock (s_lock) {
+                    if (s_config == null) {
+                        // If Initialize was never called, s_configPath is null. File.Exists
+                        // then returns false, and SaveConfig fails inside its own catch, so
+                        // defaults are used.
+                        LoadConfig();
                     }
+                    return s_config;
                 }
-                return s_config;
             }
         }
 
@@ -54,7 +52,7 @@ namespace OverclockingMod.Overclocking {
                 s_configPath = txtConfigPath;
             }
             
-            LoadConfig();
+            lock (s_lock) LoadConfig();
         }
 
         /// <summary>
