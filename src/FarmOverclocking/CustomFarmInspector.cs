@@ -31,7 +31,7 @@ namespace OverclockingMod.FarmOverclocking
         public CustomFarmInspector(UiContext context, InspectorsManager inspectorsManager) : base(context)
         {
             ((Dict<Type, Type>)AccessTools.Field(typeof(InspectorsManager), "m_inspectorsImplTypes").GetValue(inspectorsManager))[typeof(Farm)] = typeof(CustomFarmInspector);
-            var mainRow = new Column(1.pt());
+            var mainColumn = new Column(1.pt());
             var tickerRow = new Row(5.pt()).Fill();
             // 添加图标、标签和显示框
             tickerRow.Add(new Icon("Assets/Unity/UserInterface/General/Power.svg").Large());
@@ -73,16 +73,16 @@ namespace OverclockingMod.FarmOverclocking
             _overclockSlider.MinWidth(300.px());
             overclockControlColumn.Add(_overclockSlider);
             tickerRow.Add(overclockControlColumn.Fill());
-            mainRow.Add(tickerRow);
+            mainColumn.Add(tickerRow);
             var line = new Row(5.pt()).Fill();
             line.Add(_setAsDefaultToggle); 
             
             
             // 添加设置默认值复选框
-            mainRow.Add(line);
+            mainColumn.Add(line);
             AddPanelWithHeader(new Column(1.pt())
              {
-                mainRow
+                mainColumn
             }).Title((ModTranslation.Tr("Farm Overclocking Settings") + " - " + ModTranslation.Tr("Designed by EVVANOR")).AsLoc());
         }
         

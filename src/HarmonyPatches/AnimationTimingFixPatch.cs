@@ -100,12 +100,12 @@ namespace OverclockingMod.HarmonyPatches
                 // 超频情况下：处理时间缩短，但动画持续时间不变
                 // 需要加快动画速度以匹配新的处理时间
                 
-                double totalMs = (double)animParams.TotalDuration.Ticks;
-                double processMs = (double)currentProcessDuration.Ticks;
+                double totalTicks = (double)animParams.TotalDuration.Ticks;
+                double processTicks = (double)currentProcessDuration.Ticks;
                 
                 // 计算需要的动画速度
                 // 新速度 = 原速度 * (原持续时间 / 新持续时间)
-                double newAnimSpeed = totalMs / processMs;
+                double newAnimSpeed = totalTicks / processTicks;
                 
                 // 确保动画速度不会太慢
                 Percent adjustedSpeed = Percent.FromDouble(newAnimSpeed);
@@ -129,7 +129,7 @@ namespace OverclockingMod.HarmonyPatches
                     baseSpeedField.SetValue(animParams, adjustedSpeed);
                     if (config.LogDetails)
                     {
-                        Mafi.Log.Info($"[OverclockingMod] 机器 {machine.Id} 动画速度: {adjustedSpeed}（超频 {speedFactor}，处理时间 {processMs} ticks）");
+                        Mafi.Log.Info($"[OverclockingMod] 机器 {machine.Id} 动画速度: {adjustedSpeed}（超频 {speedFactor}，处理时间 {processTicks} ticks）");
                     }
                 }
             }

@@ -71,12 +71,12 @@ namespace OverclockingMod.HarmonyPatches
             Percent overclockRate = OverclockManager.GetOverclockRate(__instance);
             if (overclockRate <= Percent.Hundred) return;
             // 计算新的维护费用倍率
-            Percent newComputingPercent = OverclockManager.GetNewMaintenanceCost(__instance, overclockRate);
+            Percent newMaintenancePercent = OverclockManager.GetNewMaintenanceCost(__instance, overclockRate);
             // 维护费用：检查新倍率是否大于100%
-            if (newComputingPercent > Percent.Hundred) {
+            if (newMaintenancePercent > Percent.Hundred) {
                 // Only the per-month and max-per-month amounts are scaled; product, buffer and
                 // boost are copied from the game's result.
-                __result = new Mafi.Core.Maintenance.MaintenanceCosts(__result.Product, __result.MaintenancePerMonth * newComputingPercent.ToFix32(), __result.MaxMaintenancePerMonth * newComputingPercent.ToFix32(), __result.ExtraBufferDuration, __result.InitialMaintenanceBoost);
+                __result = new Mafi.Core.Maintenance.MaintenanceCosts(__result.Product, __result.MaintenancePerMonth * newMaintenancePercent.ToFix32(), __result.MaxMaintenancePerMonth * newMaintenancePercent.ToFix32(), __result.ExtraBufferDuration, __result.InitialMaintenanceBoost);
             }
         }
     }

@@ -176,7 +176,7 @@ namespace OverclockingMod.OreSorting {
                 var powerIcon = new Icon("Assets/Unity/UserInterface/General/Power.svg").Large();
                 var titleLabel = new Label(ModTranslation.Tr("Ore Sorting Overclock Level").AsLoc()).FontBold();
                 var rateDisplay = new Display().MinDigits(4).Large();
-                var col6 = new Column().Fill().AlignItemsStretch();
+                var overclockControlColumn = new Column().Fill().AlignItemsStretch();
 
                 // 功耗开关
                 _powerToggle = new Toggle(false).Label(ModTranslation.Tr("Power").AsLoc()).Tooltip(
@@ -243,11 +243,11 @@ namespace OverclockingMod.OreSorting {
                 _overclockSlider.MinWidth(300.px());
 
                 // 组装面板
-                col6.Add(_overclockSlider);
+                overclockControlColumn.Add(_overclockSlider);
                 headerRow.Add(powerIcon);
                 headerRow.Add(titleLabel);
                 headerRow.Add(rateDisplay);
-                headerRow.Add(col6.Fill());
+                headerRow.Add(overclockControlColumn.Fill());
                 root.Add(headerRow);
 
                 var toggleRow = new Row(5.pt()).Fill();

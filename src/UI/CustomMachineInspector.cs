@@ -325,9 +325,9 @@ namespace OverclockingMod.UI
             };
             PanelFooterRow panelFooterRow = new PanelFooterRow();
             PanelFooterRow addToFooter = panelFooterRow;
-            Row row1 = new Row();
-            row1.Add((UiComponent)this.trashBtn);
-            row1.Add((UiComponent)this.trashBtnDivider);
+            Row recipeButtonsRow = new Row();
+            recipeButtonsRow.Add((UiComponent)this.trashBtn);
+            recipeButtonsRow.Add((UiComponent)this.trashBtnDivider);
             this.addFirstRecipeBtn = new ButtonIconText(
                 Mafi.Unity.UiToolkit.Library.Button.Primary,
                 "Assets/Unity/UserInterface/General/PlusThin.svg",
@@ -337,25 +337,25 @@ namespace OverclockingMod.UI
                 "Assets/Unity/UserInterface/General/PlusMinus.svg",
                 (LocStrFormatted)Tr.Recipes__SetAction
             ).OnClick((Action)(() => m_recipePicker.OpenIn((IWindowHost)this)));
-            row1.Add((UiComponent)this.addFirstRecipeBtn);
-            row1.Add((UiComponent)this.addRemoveRecipesBtn);
-            addToFooter.BodyAdd((Action<Row>)(c => c.JustifyItemsSpaceBetween()), (UiComponent)this.boostBtn, (UiComponent)row1);
+            recipeButtonsRow.Add((UiComponent)this.addFirstRecipeBtn);
+            recipeButtonsRow.Add((UiComponent)this.addRemoveRecipesBtn);
+            addToFooter.BodyAdd((Action<Row>)(c => c.JustifyItemsSpaceBetween()), (UiComponent)this.boostBtn, (UiComponent)recipeButtonsRow);
             scrollColumn.Add((UiComponent)panelFooterRow);
             this.AddPanelWithHeader((UiComponent)scrollColumn).Title((LocStrFormatted)Tr.Recipes).TitleTooltip((LocStrFormatted)Tr.Recipes__Tooltip);
             int? levelToPreview = null;
             EdictSlider overclockSlider = null;
             Display floaterPowerLevel = null;
             Column sliderFloater = null;
-            Panel panel1 = new Panel(true);
-            panel1.BodyAdd((Action<Column>)(c => c.Padding(4.pt(), 3.pt(), 14.pt(), 3.pt())));
-            panel1.BodyAdd(
+            Panel panel = new Panel(true);
+            panel.BodyAdd((Action<Column>)(c => c.Padding(4.pt(), 3.pt(), 14.pt(), 3.pt())));
+            panel.BodyAdd(
                 (UiComponent)
                     new UiComponent()
                         .Class(Mafi.Unity.UiToolkit.Cls.hazardStripesBg)
                         .BackgroundTint(new ColorRgba(16766976, 180))
                         .FixRepeatedBg((float)Mafi.Unity.UiToolkit.Theme.HazardStripesW, (float)Mafi.Unity.UiToolkit.Theme.HazardStripesH));
-            UiComponent uiComponent = new UiComponent();
-            uiComponent.Add(
+            UiComponent panelFrame = new UiComponent();
+            panelFrame.Add(
                 (Action<UiComponent>)
                     (
                         c =>
@@ -363,21 +363,21 @@ namespace OverclockingMod.UI
                                 .AbsolutePositionAll(6.px())
                     )
             );
-            uiComponent.Add((UiComponent)new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBg).FixRepeatedBgForPanel());
-            uiComponent.Add((UiComponent)new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBorderToColor).BackgroundTint(new ColorRgba(3355443, 255)));
-            ((UiComponent)panel1.Body).Add(uiComponent);
-            Row row2 = new Row(2.pt());
-            row2.Add((Action<Row>)(c => c.AlignSelfStretch().PaddingLeftRight(2.pt())));
-            Icon icon4 = new Icon("Assets/Unity/UserInterface/General/Temperature.svg").Large();
-            ((UiComponent)row2).Add((UiComponent)icon4);
+            panelFrame.Add((UiComponent)new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBg).FixRepeatedBgForPanel());
+            panelFrame.Add((UiComponent)new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBorderToColor).BackgroundTint(new ColorRgba(3355443, 255)));
+            ((UiComponent)panel.Body).Add(panelFrame);
+            Row heatRow = new Row(2.pt());
+            heatRow.Add((Action<Row>)(c => c.AlignSelfStretch().PaddingLeftRight(2.pt())));
+            Icon heatIcon = new Icon("Assets/Unity/UserInterface/General/Temperature.svg").Large();
+            ((UiComponent)heatRow).Add((UiComponent)heatIcon);
             ProgressBarPercentInline heatBar = new ProgressBarPercentInline().Fill<ProgressBarPercentInline>();
-            ((UiComponent)row2).Add((UiComponent)heatBar);
-            ((UiComponent)panel1.Body).Add((UiComponent)row2);
-            Row row3 = new Row(2.pt()).Fill<Row>();
-            Icon icon5 = new Icon("Assets/Unity/UserInterface/General/Power.svg").Large();
-            Label label3 = new Label(ModTranslation.Tr("Overclock Level").AsLoc()).FontBold<Label>();
+            ((UiComponent)heatRow).Add((UiComponent)heatBar);
+            ((UiComponent)panel.Body).Add((UiComponent)heatRow);
+            Row levelRow = new Row(2.pt()).Fill<Row>();
+            Icon powerIcon = new Icon("Assets/Unity/UserInterface/General/Power.svg").Large();
+            Label levelLabel = new Label(ModTranslation.Tr("Overclock Level").AsLoc()).FontBold<Label>();
             Display powerLevelDisplay = new Display().MinDigits(4).Large();
-            Column panelWithHeader = new Column().Fill<Column>().AlignItemsStretch();
+            Column barColumn = new Column().Fill<Column>().AlignItemsStretch();
 
             ProgressBar powerBar = new ProgressBar()
                 .AbsolutePosition(6.px(), 26.px(), width: 6.px())
@@ -386,10 +386,10 @@ namespace OverclockingMod.UI
             floaterPowerLevel = new Display().MinDigits(4).Large();
             // Power level floater
             Column column = sliderFloater;
-            Row row4 = new Row(2.pt());
-            row4.Add(new Label(ModTranslation.Tr("Overclock Level:").AsLoc()));
-            row4.Add(floaterPowerLevel);
-            column.Add(row4);
+            Row floaterRow = new Row(2.pt());
+            floaterRow.Add(new Label(ModTranslation.Tr("Overclock Level:").AsLoc()));
+            floaterRow.Add(floaterPowerLevel);
+            column.Add(floaterRow);
 
             // Toggles
             Toggle powerToggle = null;
@@ -399,10 +399,10 @@ namespace OverclockingMod.UI
             // Each toggle rewrites the full setting set. It keeps the current rate and the other
             // three flags as stored, and replaces only its own flag.
             powerToggle = new Toggle(false).Label(ModTranslation.Tr("Power").AsLoc()).Tooltip(ModTranslation.Tr("Enable power consumption overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn => {
-                var speedd = OverclockManager.GetOverclockRate(this.Entity);
+                var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                 OverclockManager.SetOverclockRate(
                 this.Entity.Id,
-                speedd,
+                currentRate,
                 isOn,
                 OverclockManager.GetWorkersEnabled(this.Entity.Id),
                 OverclockManager.GetComputingEnabled(this.Entity.Id),
@@ -414,10 +414,10 @@ namespace OverclockingMod.UI
             powerToggle.Value(true);
 
             workersToggle = new Toggle(false).Label(ModTranslation.Tr("Workers").AsLoc()).Tooltip(ModTranslation.Tr("Enable workers requirement overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn => {
-                var speedd = OverclockManager.GetOverclockRate(this.Entity);
+                var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                 OverclockManager.SetOverclockRate(
                 this.Entity.Id,
-                speedd,
+                currentRate,
                 OverclockManager.GetPowerEnabled(this.Entity.Id),
                 isOn,
                 OverclockManager.GetComputingEnabled(this.Entity.Id),
@@ -429,10 +429,10 @@ namespace OverclockingMod.UI
 
             computingToggle = new Toggle(false).Label(ModTranslation.Tr("Computing").AsLoc()).Tooltip(ModTranslation.Tr("Enable computing requirement overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn =>
                 {
-                    var speedd = OverclockManager.GetOverclockRate(this.Entity);
+                    var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                     OverclockManager.SetOverclockRate(
                      this.Entity.Id,
-                     speedd,
+                     currentRate,
                      OverclockManager.GetPowerEnabled(this.Entity.Id),
                      OverclockManager.GetWorkersEnabled(this.Entity.Id),
                      isOn,
@@ -444,10 +444,10 @@ namespace OverclockingMod.UI
 
             maintenanceToggle = new Toggle(false).Label(ModTranslation.Tr("Maintenance").AsLoc()).Tooltip(ModTranslation.Tr("Enable maintenance requirement overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn =>
                 {
-                    var speedd = OverclockManager.GetOverclockRate(this.Entity);
+                    var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                     OverclockManager.SetOverclockRate(
                      this.Entity.Id,
-                     speedd,
+                     currentRate,
                      OverclockManager.GetPowerEnabled(this.Entity.Id),
                      OverclockManager.GetWorkersEnabled(this.Entity.Id),
                      OverclockManager.GetComputingEnabled(this.Entity.Id),
@@ -480,12 +480,12 @@ namespace OverclockingMod.UI
                         {
                             // Step 0 is 100% and step 8 is 3000%. The bounds check drops any step
                             // index outside this table rather than throwing.
-                            int[] steps_in_new_window = new int[] { 100, 200, 400, 600, 800, 1000, 1500, 2000, 3000 };
-                            if (step >= 0 && step <= steps_in_new_window.Length - 1)
+                            int[] percentages = new int[] { 100, 200, 400, 600, 800, 1000, 1500, 2000, 3000 };
+                            if (step >= 0 && step <= percentages.Length - 1)
                             {
                                 OverclockManager.SetOverclockRate(
                                  this.Entity.Id,
-                                 steps_in_new_window[step].Percent(),
+                                 percentages[step].Percent(),
                                  powerToggle.GetValue(),
                                  workersToggle.GetValue(),
                                  computingToggle.GetValue(),
@@ -502,11 +502,11 @@ namespace OverclockingMod.UI
             });
             overclockSlider.TrackerTranslateY(-6.px());
             overclockSlider.MinWidth(300.px());
-            panelWithHeader.SetChildren((UiComponent)powerBar, (UiComponent)overclockSlider);
-            row3.Add((UiComponent)icon5);
-            row3.Add((UiComponent)label3);
-            row3.Add((UiComponent)powerLevelDisplay);
-            row3.Add(panelWithHeader.Fill<Column>());
+            barColumn.SetChildren((UiComponent)powerBar, (UiComponent)overclockSlider);
+            levelRow.Add((UiComponent)powerIcon);
+            levelRow.Add((UiComponent)levelLabel);
+            levelRow.Add((UiComponent)powerLevelDisplay);
+            levelRow.Add(barColumn.Fill<Column>());
             TextField overclockPct = new TextField().Label(ModTranslation.Tr("Exact Value").AsLoc()).ForFieldSetMinWidth(80.px()).ForFieldSetMaxWidth(80.px()).AlignSelfCenter().SelectAllOnFocus(true).Tooltip(ModTranslation.Tr("Enter exact value 1-3000, press Enter to confirm").AsLoc()).OnEditEnd(newValue => {
                 // Text that does not parse is ignored and the rate stays unchanged. Parsed values
                 // are clamped to 1–3000, so 5000 is stored as 3000% and 0 is stored as 1%.
@@ -524,59 +524,59 @@ namespace OverclockingMod.UI
                     );
                 }
             });
-            ((UiComponent)((Panel)panel1)
-                .Body).Add((UiComponent)row3);
-            ((UiComponent)((Panel)panel1).Body).Add((UiComponent)overclockPct.PaddingLeftRight(10.pt()).MarginTop(4.pt()));
+            ((UiComponent)((Panel)panel)
+                .Body).Add((UiComponent)levelRow);
+            ((UiComponent)((Panel)panel).Body).Add((UiComponent)overclockPct.PaddingLeftRight(10.pt()).MarginTop(4.pt()));
             Column panelColumn = new Column(1.pt());
-            panelColumn.Add((UiComponent)panel1);
-            PanelWithHeader panelWithHeader1 = this.AddPanelWithHeader((UiComponent)panelColumn)
+            panelColumn.Add((UiComponent)panel);
+            PanelWithHeader overclockPanel = this.AddPanelWithHeader((UiComponent)panelColumn)
                 .Title(string.Concat(ModTranslation.Tr("Overclocking Settings"), " - ", ModTranslation.Tr("Designed by EVVANOR")).AsLoc());
-            Row row5 = new Row(5.pt()).Fill<Row>();
-            row5.Add(powerToggle);
-            row5.Add(workersToggle);
-            row5.Add(computingToggle);
-            row5.Add(maintenanceToggle);
-            row5.Add(setAsDefaultToggle);
-            ((UiComponent)panelWithHeader1.Body).Add((UiComponent)((Row)row5).PaddingLeftRight(10.pt()));
+            Row toggleRow = new Row(5.pt()).Fill<Row>();
+            toggleRow.Add(powerToggle);
+            toggleRow.Add(workersToggle);
+            toggleRow.Add(computingToggle);
+            toggleRow.Add(maintenanceToggle);
+            toggleRow.Add(setAsDefaultToggle);
+            ((UiComponent)overclockPanel.Body).Add((UiComponent)((Row)toggleRow).PaddingLeftRight(10.pt()));
             this.Observe<Percent>(() => this.Entity.SpeedFactor).Observe<int?>(() => levelToPreview)
             .Do(
                 (speedFactor, preview) => {
                     // This table must match the one in the slider's value handler index for index.
                     // The slider has 8 as its top step, so its 9 positions map onto these 9
                     // levels.
-                    int[] numArray = new int[9] { 100, 200, 400, 600, 800, 1000, 1500, 2000, 3000 };
+                    int[] percentages = new int[9] { 100, 200, 400, 600, 800, 1000, 1500, 2000, 3000 };
                     // SpeedFactor is a fraction, so 1.0 becomes 100 and 15.0 becomes 1500, which
                     // puts it on the same scale as the step table.
-                    float num = speedFactor.ToFloat() * 100f;
-                    int num2 = 0;
+                    float speedPercent = speedFactor.ToFloat() * 100f;
+                    int currentStep = 0;
                     // This picks the highest step that the current speed reaches or passes. A rate
                     // of 1200 maps to index 5 (1000), and anything below 100 falls back to index
                     // 0. Exact rates typed into the text field therefore show as the nearest lower
                     // step.
-                    for (int index = 0; index < numArray.Length; ++index)
+                    for (int index = 0; index < percentages.Length; ++index)
                     {
-                        if ((double)num >= (double)numArray[index])
-                            num2 = index;
+                        if ((double)speedPercent >= (double)percentages[index])
+                            currentStep = index;
                     }
                     int? nullable = preview;
                     // While the slider is being dragged, the preview step wins over the measured
                     // speed. Once the drag ends and the callback gets null, the measured step
                     // shows again.
-                    int index1 = nullable ?? num2;
-                    overclockSlider.Value(num2);
-                    var value = numArray[index1];
-                    Percent percent2 = value.Percent();
+                    int shownStep = nullable ?? currentStep;
+                    overclockSlider.Value(currentStep);
+                    var value = percentages[shownStep];
+                    Percent level = value.Percent();
                     // Update power level displays
-                    powerLevelDisplay.Value(percent2);
-                    floaterPowerLevel.Value(percent2);
+                    powerLevelDisplay.Value(level);
+                    floaterPowerLevel.Value(level);
 
                     // Update the numeric field
-                    overclockPct.SetValue(percent2.ToString().AsLoc());
+                    overclockPct.SetValue(level.ToString().AsLoc());
 
                     // Update bars
-                    powerBar.Value(percent2 / 3000.Percent());
+                    powerBar.Value(level / 3000.Percent());
                     powerBar.State(speedFactor.IsPositive ? DisplayState.Positive : DisplayState.Muted);
-                    heatBar.Value(percent2 / 3000.Percent());
+                    heatBar.Value(level / 3000.Percent());
 
                     // Update toggle states from stored data
                     powerToggle.Value(OverclockManager.GetPowerEnabled(this.Entity.Id));
@@ -735,12 +735,12 @@ namespace OverclockingMod.UI
                                 )
                         )
                 );
-            Row row7 = new Row(2.pt()).AlignSelfCenter<Row>();
-            ButtonIconText buttonIconText1 = new ButtonIconText(
+            Row maintenanceRow = new Row(2.pt()).AlignSelfCenter<Row>();
+            ButtonIconText statisticsBtn = new ButtonIconText(
                 "Assets/Unity/UserInterface/Toolbar/Stats.svg",
                 (LocStrFormatted)Tr.Statistics
             ).Compact<ButtonIconText>().MarginTop(2.pt()).AlignSelfCenter().OnClick((Action)(() => statisticsController.OpenAndShowMaintenanceStats(Option<ProductProto>.None)));
-            this.maintenancePanel = this.AddPanelWithHeader((UiComponent)row7, buttonIconText1)
+            this.maintenancePanel = this.AddPanelWithHeader((UiComponent)maintenanceRow, statisticsBtn)
                 .Title((LocStrFormatted)Tr.GlobalMaintenanceDemand__Title, (LocStrFormatted)Tr.GlobalMaintenanceStatus__Tooltip);
             // The maintenance panel appears only when the inspected machine is a MaintenanceDepot.
             this.Observe<bool>(() => (object)this.Entity is MaintenanceDepot).DoOnSync((Action<bool>)(isDepot => {
