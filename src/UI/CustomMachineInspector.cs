@@ -88,7 +88,7 @@ namespace OverclockingMod.UI
             ((Dict<Type, Type>)
                 AccessTools
                     .Field(typeof(InspectorsManager), "m_inspectorsImplTypes")
-                    .GetValue((object)inspectorsManager))[typeof(Machine)] =
+                    .GetValue(inspectorsManager))[typeof(Machine)] =
                 typeof(CustomMachineInspector);
             Display display = new Display().MinDigits(4);
             this.WindowSize(CustomMachineInspector.MIN_WIDTH, Px.Auto);
@@ -168,15 +168,13 @@ namespace OverclockingMod.UI
                     {
                         List<Icon> icons = this.missingProducts
                             .Select(
-                                (Func<ProductProto, Icon>)(x =>
-                                    ((Icon)new Icon().Large()).Value(
+                                x =>
+                                    new Icon().Large().Value(
                                         Option.Create((IProtoWithIcon)x)
                                     )
-                                )
                             )
                             .ToList<Icon>();
-                        return (Option<UiComponent>)
-                            new Row(2.pt())
+                        return new Row(2.pt())
                             {
                                 {
                                     new Label(
@@ -184,8 +182,7 @@ namespace OverclockingMod.UI
                                     )
                                 },
                                 {
-                                    (IEnumerable<UiComponent>)
-                                        (IEnumerable<Icon>)icons
+                                    icons
                                 }
                             };
                     }
@@ -199,8 +196,7 @@ namespace OverclockingMod.UI
             );
             this.Observe<LocStrFormatted>(() => this.Entity.GetSlowDownMessageForUi())
                 .Do(
-                    (Action<LocStrFormatted>)
-                        (msg =>
+                        msg =>
                         {
                             this.slowDownNotif.Message = msg;
                             // The speed alert is shown only while the slow-down message is
@@ -209,22 +205,22 @@ namespace OverclockingMod.UI
                                 this.slowDownNotif,
                                 msg.IsNotEmpty
                             );
-                        })
+                        }
                 );
             this.m_recipePicker = new RecipePicker(
                 this.Context,
-                (Func<IEnumerable<IRecipeForUi>>)
-                    (
                         () =>
                             this.Entity.RecipesAssigned.Select(
-                                (Func<RecipeProto, IRecipeForUi>)
-                                    (r => this.Entity.Prototype.GetRecipeForUi(r))
-                            )
-                    ),
-                (Func<IEnumerable<IRecipeForUi>>)
-                    (() => this.Entity.Prototype.RecipesForUi.AsEnumerable()),
-                (Action<IRecipeForUi>)
-                    (
+                                r => this.Entity.Prototype.GetRecipeForUi(r)
+                            ),
+                        () => this.Entity.Prototype.RecipesForUi.AsEnumerable(),
+                        r =>
+                            this.ScheduleCommand<MachineToggleRecipeActiveCmd>(
+                                new MachineToggleRecipeActiveCmd(
+                                    this.Entity.Id,
+                                    new RecipeProto.ID(r.Id.Value)
+                                )
+                            ),
                         r =>
                             this.ScheduleCommand<MachineToggleRecipeActiveCmd>(
                                 new MachineToggleRecipeActiveCmd(
@@ -232,34 +228,21 @@ namespace OverclockingMod.UI
                                     new RecipeProto.ID(r.Id.Value)
                                 )
                             )
-                    ),
-                (Action<IRecipeForUi>)
-                    (
-                        r =>
-                            this.ScheduleCommand<MachineToggleRecipeActiveCmd>(
-                                new MachineToggleRecipeActiveCmd(
-                                    this.Entity.Id,
-                                    new RecipeProto.ID(r.Id.Value)
-                                )
-                            )
-                    )
             );
             this.boostBtn = new ButtonIconText(
                 Mafi.Unity.UiToolkit.Library.Button.Unity,
                 "Assets/Unity/UserInterface/General/Speed.svg",
-                (LocStrFormatted)Tr.BoostMachine__Enable
-            ).Toggleable().OnClick((Action)(() => this.ScheduleCommand<MachineBoostToggleCmd>(new MachineBoostToggleCmd(this.Entity.Id)))
+                Tr.BoostMachine__Enable
+            ).Toggleable().OnClick(() => this.ScheduleCommand<MachineBoostToggleCmd>(new MachineBoostToggleCmd(this.Entity.Id))
             );
             this.boostBtnFloater = this.boostBtn.AttachUpointsFloater()
-                .Title((LocStrFormatted)Tr.BoostMachine__Enable)
-                .Desc((LocStrFormatted)Tr.BoostMachine__Tooltip)
+                .Title(Tr.BoostMachine__Enable)
+                .Desc(Tr.BoostMachine__Tooltip)
                 .Cost(VehiclesManager.VEHICLE_RECOVERY_COST);
             this.boostBtnFloater.AddCostSuffix().Value(("/ 60 " + TmpIcon.ClockIcon).AsLoc());
             this.Observe<Upoints?>(() => this.Entity.BoostCost)
                 .Observe<bool>(() => this.Entity.IsBoostRequested)
                 .Do(
-                    (Action<Upoints?, bool>)
-                        (
                             (boostCost, isBoosted) =>
                             {
                                 // The cost is updated only when the machine reports one. When it
@@ -267,22 +250,21 @@ namespace OverclockingMod.UI
                                 if (boostCost.HasValue)
                                     this.boostBtnFloater.Cost(boostCost.Value);
                                 this.boostBtnFloater.Title(
-                                    (LocStrFormatted)(isBoosted ? Tr.BoostMachine__Disable : Tr.BoostMachine__Enable)
+                                    isBoosted ? Tr.BoostMachine__Disable : Tr.BoostMachine__Enable
                                 );
                                 this.boostBtn.Selected(isBoosted);
                                 this.boostBtn.VisibleForRender(boostCost.HasValue);
                             }
-                        )
                 );
             this.trashBtn = new ButtonIcon(
                 Mafi.Unity.UiToolkit.Library.Button.Unity,
                 "Assets/Unity/UserInterface/General/Trash128.png"
-            ).OnClick((Action)(() => this.ScheduleCommand<ClearUnusedMachineBuffersCmd>(new ClearUnusedMachineBuffersCmd(this.Entity.Id))));
+            ).OnClick(() => this.ScheduleCommand<ClearUnusedMachineBuffersCmd>(new ClearUnusedMachineBuffersCmd(this.Entity.Id)));
             UpointsButtonFloater trashBtnFloater = this.trashBtn.AttachUpointsFloater();
             trashBtnFloater.Cost(MachineCommandsProcessor.COST_TO_DISCARD_PRODUCTS);
-            trashBtnFloater.Desc((LocStrFormatted)Tr.RemoveProductsInBuffers__Tooltip);
-            trashBtnFloater.Title((LocStrFormatted)Tr.RemoveProductsInBuffers__Title);
-            this.trashProductsRow = ((UiComponent)trashBtnFloater).AddAndReturn<Row>(new Row().StyleGroup().MarginTop(2.pt()).Padding(2.pt()).AlignSelfStretch());
+            trashBtnFloater.Desc(Tr.RemoveProductsInBuffers__Tooltip);
+            trashBtnFloater.Title(Tr.RemoveProductsInBuffers__Title);
+            this.trashProductsRow = trashBtnFloater.AddAndReturn<Row>(new Row().StyleGroup().MarginTop(2.pt()).Padding(2.pt()).AlignSelfStretch());
             this.trashBtnDivider = new VerticalDivider().MarginLeftRight(2.pt());
             this.productsCache = new Lyst<ProductQuantity>();
             this.ObserveIndexable<ProductQuantity>(() =>
@@ -292,11 +274,9 @@ namespace OverclockingMod.UI
                 this.Entity.GetUnusedBuffersToClear(
                     this.productsCache.ClearAndReturn()
                 );
-                return (IIndexable<ProductQuantity>)this.productsCache;
+                return this.productsCache;
             })
             .Do(
-                (Action<Lyst<ProductQuantity>>)
-                    (
                         products =>
                         {
                             this.trashBtn.Visible<ButtonIcon>(
@@ -313,66 +293,59 @@ namespace OverclockingMod.UI
                                     .Compact()
                                     .Value(pq);
                         }
-                    )
             );
             RecipesColumn recipes;
             ScrollColumn scrollColumn = new ScrollColumn()
             {
-                (UiComponent)
                     (
                         recipes = new RecipesColumn(1.pt()).AlignItemsStretch().MaxHeight(440.px())
                     )
             };
             PanelFooterRow panelFooterRow = new PanelFooterRow();
-            PanelFooterRow addToFooter = panelFooterRow;
             Row recipeButtonsRow = new Row();
-            recipeButtonsRow.Add((UiComponent)this.trashBtn);
-            recipeButtonsRow.Add((UiComponent)this.trashBtnDivider);
+            recipeButtonsRow.Add(this.trashBtn);
+            recipeButtonsRow.Add(this.trashBtnDivider);
             this.addFirstRecipeBtn = new ButtonIconText(
                 Mafi.Unity.UiToolkit.Library.Button.Primary,
                 "Assets/Unity/UserInterface/General/PlusThin.svg",
-                (LocStrFormatted)Tr.Recipes__SetAction
-            ).OnClick((Action)(() => m_recipePicker.OpenIn((IWindowHost)this)));
+                Tr.Recipes__SetAction
+            ).OnClick(() => m_recipePicker.OpenIn(this));
             this.addRemoveRecipesBtn = new ButtonIconText(
                 "Assets/Unity/UserInterface/General/PlusMinus.svg",
-                (LocStrFormatted)Tr.Recipes__SetAction
-            ).OnClick((Action)(() => m_recipePicker.OpenIn((IWindowHost)this)));
-            recipeButtonsRow.Add((UiComponent)this.addFirstRecipeBtn);
-            recipeButtonsRow.Add((UiComponent)this.addRemoveRecipesBtn);
-            addToFooter.BodyAdd((Action<Row>)(c => c.JustifyItemsSpaceBetween()), (UiComponent)this.boostBtn, (UiComponent)recipeButtonsRow);
-            scrollColumn.Add((UiComponent)panelFooterRow);
-            this.AddPanelWithHeader((UiComponent)scrollColumn).Title((LocStrFormatted)Tr.Recipes).TitleTooltip((LocStrFormatted)Tr.Recipes__Tooltip);
+                Tr.Recipes__SetAction
+            ).OnClick(() => m_recipePicker.OpenIn(this));
+            recipeButtonsRow.Add(this.addFirstRecipeBtn);
+            recipeButtonsRow.Add(this.addRemoveRecipesBtn);
+            panelFooterRow.BodyAdd(c => c.JustifyItemsSpaceBetween(), this.boostBtn, recipeButtonsRow);
+            scrollColumn.Add(panelFooterRow);
+            this.AddPanelWithHeader(scrollColumn).Title(Tr.Recipes).TitleTooltip(Tr.Recipes__Tooltip);
             int? levelToPreview = null;
             EdictSlider overclockSlider = null;
             Display floaterPowerLevel = null;
             Column sliderFloater = null;
             Panel panel = new Panel(true);
-            panel.BodyAdd((Action<Column>)(c => c.Padding(4.pt(), 3.pt(), 14.pt(), 3.pt())));
+            panel.BodyAdd(c => c.Padding(4.pt(), 3.pt(), 14.pt(), 3.pt()));
             panel.BodyAdd(
-                (UiComponent)
                     new UiComponent()
                         .Class(Mafi.Unity.UiToolkit.Cls.hazardStripesBg)
                         .BackgroundTint(new ColorRgba(16766976, 180))
-                        .FixRepeatedBg((float)Mafi.Unity.UiToolkit.Theme.HazardStripesW, (float)Mafi.Unity.UiToolkit.Theme.HazardStripesH));
+                        .FixRepeatedBg(Mafi.Unity.UiToolkit.Theme.HazardStripesW, Mafi.Unity.UiToolkit.Theme.HazardStripesH));
             UiComponent panelFrame = new UiComponent();
             panelFrame.Add(
-                (Action<UiComponent>)
-                    (
                         c =>
                             c.Class(Mafi.Unity.UiToolkit.Cls.panel)
                                 .AbsolutePositionAll(6.px())
-                    )
             );
-            panelFrame.Add((UiComponent)new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBg).FixRepeatedBgForPanel());
-            panelFrame.Add((UiComponent)new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBorderToColor).BackgroundTint(new ColorRgba(3355443, 255)));
-            ((UiComponent)panel.Body).Add(panelFrame);
+            panelFrame.Add(new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBg).FixRepeatedBgForPanel());
+            panelFrame.Add(new UiComponent().Class(Mafi.Unity.UiToolkit.Cls.panelBorderToColor).BackgroundTint(new ColorRgba(3355443, 255)));
+            panel.Body.Add(panelFrame);
             Row heatRow = new Row(2.pt());
-            heatRow.Add((Action<Row>)(c => c.AlignSelfStretch().PaddingLeftRight(2.pt())));
+            heatRow.Add(c => c.AlignSelfStretch().PaddingLeftRight(2.pt()));
             Icon heatIcon = new Icon("Assets/Unity/UserInterface/General/Temperature.svg").Large();
-            ((UiComponent)heatRow).Add((UiComponent)heatIcon);
+            heatRow.Add(heatIcon);
             ProgressBarPercentInline heatBar = new ProgressBarPercentInline().Fill<ProgressBarPercentInline>();
-            ((UiComponent)heatRow).Add((UiComponent)heatBar);
-            ((UiComponent)panel.Body).Add((UiComponent)heatRow);
+            heatRow.Add(heatBar);
+            panel.Body.Add(heatRow);
             Row levelRow = new Row(2.pt()).Fill<Row>();
             Icon powerIcon = new Icon("Assets/Unity/UserInterface/General/Power.svg").Large();
             Label levelLabel = new Label(ModTranslation.Tr("Overclock Level").AsLoc()).FontBold<Label>();
@@ -385,11 +358,10 @@ namespace OverclockingMod.UI
             sliderFloater = new Column();
             floaterPowerLevel = new Display().MinDigits(4).Large();
             // Power level floater
-            Column column = sliderFloater;
             Row floaterRow = new Row(2.pt());
             floaterRow.Add(new Label(ModTranslation.Tr("Overclock Level:").AsLoc()));
             floaterRow.Add(floaterPowerLevel);
-            column.Add(floaterRow);
+            sliderFloater.Add(floaterRow);
 
             // Toggles
             Toggle powerToggle = null;
@@ -398,7 +370,7 @@ namespace OverclockingMod.UI
             Toggle maintenanceToggle = null;
             // Each toggle rewrites the full setting set. It keeps the current rate and the other
             // three flags as stored, and replaces only its own flag.
-            powerToggle = new Toggle(false).Label(ModTranslation.Tr("Power").AsLoc()).Tooltip(ModTranslation.Tr("Enable power consumption overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn => {
+            powerToggle = new Toggle(false).Label(ModTranslation.Tr("Power").AsLoc()).Tooltip(ModTranslation.Tr("Enable power consumption overclocking effect").AsLoc()).OnValueChanged(isOn => {
                 var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                 OverclockManager.SetOverclockRate(
                 this.Entity.Id,
@@ -408,12 +380,12 @@ namespace OverclockingMod.UI
                 OverclockManager.GetComputingEnabled(this.Entity.Id),
                 OverclockManager.GetMaintenanceEnabled(this.Entity.Id)
             );
-            }));
+            });
             // Setting the initial value may fire the change handler before an entity is bound. The
             // observer overwrites it with the stored flag once a machine is shown.
             powerToggle.Value(true);
 
-            workersToggle = new Toggle(false).Label(ModTranslation.Tr("Workers").AsLoc()).Tooltip(ModTranslation.Tr("Enable workers requirement overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn => {
+            workersToggle = new Toggle(false).Label(ModTranslation.Tr("Workers").AsLoc()).Tooltip(ModTranslation.Tr("Enable workers requirement overclocking effect").AsLoc()).OnValueChanged(isOn => {
                 var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                 OverclockManager.SetOverclockRate(
                 this.Entity.Id,
@@ -424,10 +396,10 @@ namespace OverclockingMod.UI
                 OverclockManager.GetMaintenanceEnabled(this.Entity.Id)
             );
 
-            }));
+            });
             workersToggle.Value(true);
 
-            computingToggle = new Toggle(false).Label(ModTranslation.Tr("Computing").AsLoc()).Tooltip(ModTranslation.Tr("Enable computing requirement overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn =>
+            computingToggle = new Toggle(false).Label(ModTranslation.Tr("Computing").AsLoc()).Tooltip(ModTranslation.Tr("Enable computing requirement overclocking effect").AsLoc()).OnValueChanged(isOn =>
                 {
                     var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                     OverclockManager.SetOverclockRate(
@@ -439,10 +411,10 @@ namespace OverclockingMod.UI
                      OverclockManager.GetMaintenanceEnabled(this.Entity.Id)
                  );
                 }
-            ));
+            );
             computingToggle.Value(true);
 
-            maintenanceToggle = new Toggle(false).Label(ModTranslation.Tr("Maintenance").AsLoc()).Tooltip(ModTranslation.Tr("Enable maintenance requirement overclocking effect").AsLoc()).OnValueChanged((Action<bool>)(isOn =>
+            maintenanceToggle = new Toggle(false).Label(ModTranslation.Tr("Maintenance").AsLoc()).Tooltip(ModTranslation.Tr("Enable maintenance requirement overclocking effect").AsLoc()).OnValueChanged(isOn =>
                 {
                     var currentRate = OverclockManager.GetOverclockRate(this.Entity);
                     OverclockManager.SetOverclockRate(
@@ -454,13 +426,13 @@ namespace OverclockingMod.UI
                      isOn
                  );
                 }
-            ));
+            );
             maintenanceToggle.Value(true);
 
             // Turning this on saves this machine's current settings for its prototype, and turning
             // it off removes the prototype default. The observer re-syncs the checkbox from
             // IsDefaultSourceEntity, so it stays on only for the source machine.
-            Toggle setAsDefaultToggle = new Toggle(false).Label(ModTranslation.Tr("Set as Default").AsLoc()).Tooltip(ModTranslation.Tr("Save these settings as default for this building type").AsLoc()).OnValueChanged((Action<bool>)(isOn => {
+            Toggle setAsDefaultToggle = new Toggle(false).Label(ModTranslation.Tr("Set as Default").AsLoc()).Tooltip(ModTranslation.Tr("Save these settings as default for this building type").AsLoc()).OnValueChanged(isOn => {
                 if (isOn)
                 {
                     OverclockManager.SetMachineAsDefault(this.Entity);
@@ -469,13 +441,12 @@ namespace OverclockingMod.UI
                 {
                     OverclockManager.RemoveDefaultForPrototype(this.Entity.Prototype);
                 }
-            }));
+            });
 
             // The preview callback only stores the hovered step. The observer below picks it up on
             // the next update and refreshes the displays without committing a rate.
-            overclockSlider = new EdictSlider(8, new Action<int?>(step => levelToPreview = step))
+            overclockSlider = new EdictSlider(8, step => levelToPreview = step)
                 .OnValueChanged(
-                    (Action<int>)(
                         step =>
                         {
                             // Step 0 is 100% and step 8 is 3000%. The bounds check drops any step
@@ -493,19 +464,18 @@ namespace OverclockingMod.UI
                              );
                             }
                         }
-                    )
                 );
             overclockSlider.UnlockAllSteps();
             overclockSlider.Floater<EdictSlider>(() =>
             {
-                return (Option<UiComponent>)sliderFloater;
+                return sliderFloater;
             });
             overclockSlider.TrackerTranslateY(-6.px());
             overclockSlider.MinWidth(300.px());
-            barColumn.SetChildren((UiComponent)powerBar, (UiComponent)overclockSlider);
-            levelRow.Add((UiComponent)powerIcon);
-            levelRow.Add((UiComponent)levelLabel);
-            levelRow.Add((UiComponent)powerLevelDisplay);
+            barColumn.SetChildren(powerBar, overclockSlider);
+            levelRow.Add(powerIcon);
+            levelRow.Add(levelLabel);
+            levelRow.Add(powerLevelDisplay);
             levelRow.Add(barColumn.Fill<Column>());
             TextField overclockPct = new TextField().Label(ModTranslation.Tr("Exact Value").AsLoc()).ForFieldSetMinWidth(80.px()).ForFieldSetMaxWidth(80.px()).AlignSelfCenter().SelectAllOnFocus(true).Tooltip(ModTranslation.Tr("Enter exact value 1-3000, press Enter to confirm").AsLoc()).OnEditEnd(newValue => {
                 // Text that does not parse is ignored and the rate stays unchanged. Parsed values
@@ -513,9 +483,8 @@ namespace OverclockingMod.UI
                 if (float.TryParse(newValue, out float value))
                 {
                     value = UnityEngine.Mathf.Clamp(value, 1f, 3000f);
-                    var entityId = this.Entity.Id;
                     OverclockManager.SetOverclockRate(
-                        entityId,
+                        this.Entity.Id,
                         value.Percent(),
                         powerToggle.GetValue(),
                         workersToggle.GetValue(),
@@ -524,12 +493,11 @@ namespace OverclockingMod.UI
                     );
                 }
             });
-            ((UiComponent)((Panel)panel)
-                .Body).Add((UiComponent)levelRow);
-            ((UiComponent)((Panel)panel).Body).Add((UiComponent)overclockPct.PaddingLeftRight(10.pt()).MarginTop(4.pt()));
+            panel.Body.Add(levelRow);
+            panel.Body.Add(overclockPct.PaddingLeftRight(10.pt()).MarginTop(4.pt()));
             Column panelColumn = new Column(1.pt());
-            panelColumn.Add((UiComponent)panel);
-            PanelWithHeader overclockPanel = this.AddPanelWithHeader((UiComponent)panelColumn)
+            panelColumn.Add(panel);
+            PanelWithHeader overclockPanel = this.AddPanelWithHeader(panelColumn)
                 .Title(string.Concat(ModTranslation.Tr("Overclocking Settings"), " - ", ModTranslation.Tr("Designed by EVVANOR")).AsLoc());
             Row toggleRow = new Row(5.pt()).Fill<Row>();
             toggleRow.Add(powerToggle);
@@ -537,7 +505,7 @@ namespace OverclockingMod.UI
             toggleRow.Add(computingToggle);
             toggleRow.Add(maintenanceToggle);
             toggleRow.Add(setAsDefaultToggle);
-            ((UiComponent)overclockPanel.Body).Add((UiComponent)((Row)toggleRow).PaddingLeftRight(10.pt()));
+            overclockPanel.Body.Add(toggleRow.PaddingLeftRight(10.pt()));
             this.Observe<Percent>(() => this.Entity.SpeedFactor).Observe<int?>(() => levelToPreview)
             .Do(
                 (speedFactor, preview) => {
@@ -555,17 +523,15 @@ namespace OverclockingMod.UI
                     // step.
                     for (int index = 0; index < percentages.Length; ++index)
                     {
-                        if ((double)speedPercent >= (double)percentages[index])
+                        if (speedPercent >= percentages[index])
                             currentStep = index;
                     }
-                    int? nullable = preview;
                     // While the slider is being dragged, the preview step wins over the measured
                     // speed. Once the drag ends and the callback gets null, the measured step
                     // shows again.
-                    int shownStep = nullable ?? currentStep;
+                    int shownStep = preview ?? currentStep;
                     overclockSlider.Value(currentStep);
-                    var value = percentages[shownStep];
-                    Percent level = value.Percent();
+                    Percent level = percentages[shownStep].Percent();
                     // Update power level displays
                     powerLevelDisplay.Value(level);
                     floaterPowerLevel.Value(level);
@@ -588,18 +554,15 @@ namespace OverclockingMod.UI
                     setAsDefaultToggle.Value(OverclockManager.IsDefaultSourceEntity(this.Entity));
                 }
             );
-            this.onReorder = (Action<int, int>)(
+            this.onReorder =
                 (oldIdx, newIdx) =>
                         this.ScheduleCommand<ReorderRecipeCmd>(
                             new ReorderRecipeCmd(this.Entity.Id, oldIdx, newIdx)
-                        )
-            );
+                        );
             this.recipesCache = new Dict<RecipeProto, MachineRecipeUi>();
             this.ObserveIndexable<RecipeProto>(() => this.Entity.RecipesAssigned)
-                .Observe<MachineProto>((Func<MachineProto>)(() => this.Entity.Prototype))
+                .Observe<MachineProto>(() => this.Entity.Prototype)
                 .DoOnSync(
-                    (Action<Lyst<RecipeProto>, MachineProto>)
-                        (
                             (assignedRecipes, proto) =>
                             {
                                 // Both the UI list and the cache are cleared before the rebuild.
@@ -615,13 +578,13 @@ namespace OverclockingMod.UI
                                     ))
                                     {
                                         recipeUi = new MachineRecipeUi(
-                                            (Func<IRecipeExecutorForUi>)(() => this.Entity),
+                                            () => this.Entity,
                                             proto.GetRecipeForUi(assignedRecipe),
                                             this.onReorder
                                         );
                                         this.recipesCache[assignedRecipe] = recipeUi;
                                     }
-                                    recipes.Add((UiComponent)recipeUi);
+                                    recipes.Add(recipeUi);
                                 }
                                 // The recipes are laid out within the minimum content width. The
                                 // window then grows if the recipes need more space, and never
@@ -642,22 +605,19 @@ namespace OverclockingMod.UI
                                     return;
                                 Row emptyRow = new Row()
                                     .StyleGroup().AlignSelfStretch().Padding(3.pt()).JustifyItemsCenter();
-                                emptyRow.Add((UiComponent)
-                                    new Label((LocStrFormatted)Tr.NoRecipesAssigned));
-                                recipes.Add((UiComponent)emptyRow);
+                                emptyRow.Add(
+                                    new Label(Tr.NoRecipesAssigned));
+                                recipes.Add(emptyRow);
                             }
-                        )
                 );
-            this.lastSeenVirtualMiningEntity = (IVirtualResourceMiningEntity)null;
+            this.lastSeenVirtualMiningEntity = null;
             this.bufferUi = new ProductBufferUi(false);
             this.bufferUi
                 .RightRow.Add(
                     new Toggle(true)
-                        .Label((LocStrFormatted)Tr.NotifyOnLowReserve)
+                        .Label(Tr.NotifyOnLowReserve)
                         .AlignSelfEnd()
                         .OnValueChanged(
-                            (Action<bool>)
-                                (
                                     isOn =>
                                         this.ScheduleCommand<WellPumpAlertSetEnabledCmd>(
                                             new WellPumpAlertSetEnabledCmd(
@@ -665,28 +625,22 @@ namespace OverclockingMod.UI
                                                 isOn
                                             )
                                         )
-                                )
                         )
                         .ObserveValue<Toggle>(
-                            (Func<bool>)
-                                (
                                     () =>
                                         this.lastSeenVirtualMiningEntity?.NotifyOnLowReserve
                                         ?? false
-                                )
                         )
                 );
-            this.reservePanel = this.AddPanelWithHeader((UiComponent)this.bufferUi).Title((LocStrFormatted)Tr.ReserveStatus);
+            this.reservePanel = this.AddPanelWithHeader(this.bufferUi).Title(Tr.ReserveStatus);
             this.Observe<Machine>(() => this.Entity)
                 .Do(
-                    (Action<Machine>)
-                        (
                             machine =>
                             {
                                 // Only machines that mine a virtual resource show the reserve
                                 // panel. For all other machines, the buffer observers below read
                                 // zero and none.
-                                this.lastSeenVirtualMiningEntity = (object)
+                                this.lastSeenVirtualMiningEntity =
                                     machine as IVirtualResourceMiningEntity;
                                 if (this.lastSeenVirtualMiningEntity != null)
                                     this.reservePanel.TitleTooltip(
@@ -696,55 +650,42 @@ namespace OverclockingMod.UI
                                     this.lastSeenVirtualMiningEntity != null
                                 );
                             }
-                        )
                 );
-            ((IUpdaterRegistrar)this.bufferUi)
+            this.bufferUi
                 .Observe<Option<ProductProto>>(
-                    (Func<Option<ProductProto>>)
-                        (
                             () =>
                                 Option.Create<ProductProto>(
                                     this.lastSeenVirtualMiningEntity?.ProductToMine
                                 )
-                        )
                 )
                 .Observe<Quantity>(
-                    (Func<Quantity>)
-                        (
                             () =>
                                 this.lastSeenVirtualMiningEntity?.QuantityLeftToMine
                                 ?? Quantity.Zero
-                        )
                 )
                 .Observe<Quantity>(
-                    (Func<Quantity>)
-                        (
                             () =>
                                 this.lastSeenVirtualMiningEntity?.CapacityOfMine
                                 ?? Quantity.Zero
-                        )
                 )
                 .Do(
-                    (Action<Option<ProductProto>, Quantity, Quantity>)
-                        (
                             (p, q, c) =>
                                 this.bufferUi.Values(
                                     p,
                                     q,
                                     c
                                 )
-                        )
                 );
             Row maintenanceRow = new Row(2.pt()).AlignSelfCenter<Row>();
             ButtonIconText statisticsBtn = new ButtonIconText(
                 "Assets/Unity/UserInterface/Toolbar/Stats.svg",
-                (LocStrFormatted)Tr.Statistics
-            ).Compact<ButtonIconText>().MarginTop(2.pt()).AlignSelfCenter().OnClick((Action)(() => statisticsController.OpenAndShowMaintenanceStats(Option<ProductProto>.None)));
-            this.maintenancePanel = this.AddPanelWithHeader((UiComponent)maintenanceRow, statisticsBtn)
-                .Title((LocStrFormatted)Tr.GlobalMaintenanceDemand__Title, (LocStrFormatted)Tr.GlobalMaintenanceStatus__Tooltip);
+                Tr.Statistics
+            ).Compact<ButtonIconText>().MarginTop(2.pt()).AlignSelfCenter().OnClick(() => statisticsController.OpenAndShowMaintenanceStats(Option<ProductProto>.None));
+            this.maintenancePanel = this.AddPanelWithHeader(maintenanceRow, statisticsBtn)
+                .Title(Tr.GlobalMaintenanceDemand__Title, Tr.GlobalMaintenanceStatus__Tooltip);
             // The maintenance panel appears only when the inspected machine is a MaintenanceDepot.
-            this.Observe<bool>(() => (object)this.Entity is MaintenanceDepot).DoOnSync((Action<bool>)(isDepot => {
-                this.maintenancePanel.Visible<PanelWithHeader>(isDepot); }));
+            this.Observe<bool>(() => this.Entity is MaintenanceDepot).DoOnSync(isDepot => {
+                this.maintenancePanel.Visible<PanelWithHeader>(isDepot); });
 
         }
 
@@ -757,7 +698,7 @@ namespace OverclockingMod.UI
                 if (this.m_recipePicker.IsOpen)
                     this.m_recipePicker.Close();
                 else
-                    this.m_recipePicker.OpenIn((IWindowHost)this);
+                    this.m_recipePicker.OpenIn(this);
                 return true;
             }
             // The search shortcut is taken only while the picker is open. Otherwise it passes
