@@ -47,9 +47,9 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
         Column yieldColumn = new Column(Outer.EdgeShadowTop);
         Row yieldRow = new Row(2.pt());
         yieldRow.Add((Row c) => c.AlignSelfCenter());
-        yieldRow.Add((UiComponent) new Label(Tr.EstimatedWaterYieldTitle));
-        yieldRow.Add((UiComponent) display.Compact().Tooltip(string.Format("/ 60 {0}", TmpIcon.ClockIcon).AsLoc()));
-        yieldColumn.Add((UiComponent) yieldRow);
+        yieldRow.Add(new Label(Tr.EstimatedWaterYieldTitle));
+        yieldRow.Add(display.Compact().Tooltip(string.Format("/ 60 {0}", TmpIcon.ClockIcon).AsLoc()));
+        yieldColumn.Add(yieldRow);
             
         AddPanelWithHeader(
             (Column c) => c.Gap(2.pt()),
@@ -57,7 +57,7 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
             yieldColumn.PaddingTop(2.pt()).MarginTop(2.pt())).Title(Tr.WaterStored);
         // Rain status takes priority: full storage shows as negative only while it is raining;
         // without rain it always shows waiting.
-        this.Observe(() => weatherManager.CurrentWeather.RainIntensity.IsPositive).Observe(() => this.Entity.IsFull).Do((Action<bool, bool>) ((isRaining, isFull) =>
+        this.Observe(() => weatherManager.CurrentWeather.RainIntensity.IsPositive).Observe(() => this.Entity.IsFull).Do((isRaining, isFull) =>
         {
             if (isRaining)
             {
@@ -70,23 +70,23 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
                 this.Status.As(Tr.RainHarvester_WaitingForRain, DisplayState.Warning);
             // The buffer is tinted negative whenever storage is full, whatever the rain.
             bufferUi.State(isFull ? DisplayState.Negative : DisplayState.Default);
-        }));
+        });
         // Redraws the buffer and icon when the water product, capacity or stored amount changes.
-        this.Observe<FluidProductProto>((Func<FluidProductProto>) (() => this.Entity.Prototype.WaterProto)).Observe<Quantity>((Func<Quantity>) (() => ((StorageBase) this.Entity).Capacity)).Observe<Quantity>((Func<Quantity>) (() => this.Entity.StoredWater)).Do((Action<FluidProductProto, Quantity, Quantity>) ((waterProto, capacity, quantity) =>
+        this.Observe<FluidProductProto>(() => this.Entity.Prototype.WaterProto).Observe<Quantity>(() => this.Entity.Capacity).Observe<Quantity>(() => this.Entity.StoredWater).Do((waterProto, capacity, quantity) =>
         {
-            bufferUi.Values(Option<ProductProto>.Some((ProductProto) waterProto), quantity, capacity);
-            display.IconValue((IProtoWithIcon) waterProto);
-        }));
+            bufferUi.Values(Option<ProductProto>.Some(waterProto), quantity, capacity);
+            display.IconValue(waterProto);
+        });
         // Yearly rain collection spread over 12 months, matching the "/ 60" clock tooltip on the
         // yield display.
-        this.Observe<PartialQuantity>((Func<PartialQuantity>) (() => weatherManager.GetSumOfRainyFortnights().Apply(14) * this.Entity.WaterCollectedPerDayFullRain / 12)).Do((Action<PartialQuantity>) (avgCollectionPerMonth => display.Value(avgCollectionPerMonth)));
+        this.Observe<PartialQuantity>(() => weatherManager.GetSumOfRainyFortnights().Apply(14) * this.Entity.WaterCollectedPerDayFullRain / 12).Do(avgCollectionPerMonth => display.Value(avgCollectionPerMonth));
         Panel panel = new Panel(true);
         panel.BodyAdd((Column body) => body.Padding(4.pt(), 3.pt(), 14.pt(), 3.pt()));
-        panel.BodyAdd(new UiComponent().Class(Cls.hazardStripesBg).BackgroundTint(new ColorRgba?(new ColorRgba(16766976, 180))).FixRepeatedBg((float) Theme.HazardStripesW, (float) Theme.HazardStripesH));
+        panel.BodyAdd(new UiComponent().Class(Cls.hazardStripesBg).BackgroundTint(new ColorRgba(16766976, 180)).FixRepeatedBg(Theme.HazardStripesW, Theme.HazardStripesH));
         UiComponent panelFrame = new UiComponent();
         panelFrame.Add((UiComponent c) => c.Class(Cls.panel).AbsolutePositionAll(6.px()));
         panelFrame.Add(new UiComponent().Class(Cls.panelBg).FixRepeatedBgForPanel());
-        panelFrame.Add(new UiComponent().Class(Cls.panelBorderToColor).BackgroundTint(new ColorRgba?(new ColorRgba(3355443, byte.MaxValue))));
+        panelFrame.Add(new UiComponent().Class(Cls.panelBorderToColor).BackgroundTint(new ColorRgba(3355443, byte.MaxValue)));
         panel.Body.Add(panelFrame);
 
         Row levelRow = new Row(2.pt()).Fill();
@@ -94,16 +94,16 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
         Label levelLabel = new Label(ModTranslation.Tr("Level").AsLoc()).FontBold();
         this._overclockDisplay = new Display().MinDigits(4).Large();
         Column barColumn = new Column().Fill().AlignItemsStretch();
-        ProgressBar powerBar = new ProgressBar().AbsolutePosition(new Px?(6.px()), new Px?(26.px()), new Px?(), new Px?(6.px())).StatePositive();
+        ProgressBar powerBar = new ProgressBar().AbsolutePosition(6.px(), 26.px(), null, 6.px()).StatePositive();
 
         Column floaterColumn = new Column();
         this._floaterOverclockDisplay = new Display().MinDigits(4).Large();
         Row floaterRow = new Row(2.pt());
-        floaterRow.Add((UiComponent) new Label(ModTranslation.Tr("Overclock Level:").AsLoc()));
-        floaterRow.Add((UiComponent) this._floaterOverclockDisplay);
-        floaterColumn.Add((UiComponent) floaterRow);
+        floaterRow.Add(new Label(ModTranslation.Tr("Overclock Level:").AsLoc()));
+        floaterRow.Add(this._floaterOverclockDisplay);
+        floaterColumn.Add(floaterRow);
 
-        this._setAsDefaultToggle = new Toggle().Label(ModTranslation.Tr("Set as Default").AsLoc()).Tooltip(ModTranslation.Tr("Save these settings as default for this building type").AsLoc(), true, false).OnValueChanged((Action<bool>) (isOn => {
+        this._setAsDefaultToggle = new Toggle().Label(ModTranslation.Tr("Set as Default").AsLoc()).Tooltip(ModTranslation.Tr("Save these settings as default for this building type").AsLoc(), true, false).OnValueChanged(isOn => {
             if (isOn)
             {
                 RainwaterHarvesterOverclockManager.SetHarvesterAsDefault(this.Entity);
@@ -112,11 +112,11 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
             {
                 RainwaterHarvesterOverclockManager.RemoveDefaultForPrototype(this.Entity.Prototype);
             }
-        }));
+        });
         // These are overclock steps in percent. The slider index maps straight into this array, so
         // the slider has Length - 1 = 8 steps.
         int[] values = new int[9] { 100, 200, 400, 600, 800, 1000, 1500, 2000, 3000 };
-        this._overclockSlider = new EdictSlider(values.Length - 1, (int? step) => { }).OnValueChanged((Action<int>)(step =>
+        this._overclockSlider = new EdictSlider(values.Length - 1, (int? step) => { }).OnValueChanged(step =>
         {
             // The upper bound is hard-coded to the last index of values. It must change together
             // with the array.
@@ -124,30 +124,30 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
             {
                 RainwaterHarvesterOverclockManager.SetOverclockRate(this.Entity, values[step].Percent());
             }
-        }));
+        });
         // All steps are usable at once rather than unlocked by progress.
         this._overclockSlider.UnlockAllSteps();
 
-        this._overclockSlider.Floater((UiComponent)floaterColumn);
+        this._overclockSlider.Floater(floaterColumn);
         this._overclockSlider.TrackerTranslateY(-6.px());
 
         this._overclockSlider.MinWidth(300.px());
 
         barColumn.SetChildren(new UiComponent[] { powerBar, this._overclockSlider });
-        levelRow.Add((UiComponent) powerIcon);
-        levelRow.Add((UiComponent) levelLabel);
-        levelRow.Add((UiComponent) this._overclockDisplay);
-        levelRow.Add((UiComponent) barColumn.Fill());
-        panel.Body.Add((UiComponent) levelRow);
+        levelRow.Add(powerIcon);
+        levelRow.Add(levelLabel);
+        levelRow.Add(this._overclockDisplay);
+        levelRow.Add(barColumn.Fill());
+        panel.Body.Add(levelRow);
 
         Column panelColumn = new Column(1.pt());
-        panelColumn.Add((UiComponent) panel);
+        panelColumn.Add(panel);
         PanelWithHeader overclockPanel = this.AddPanelWithHeader(panelColumn).Title(string.Concat(ModTranslation.Tr("Rainwater Harvester Overclocking"), " - ", ModTranslation.Tr("Designed by EVVANOR")).AsLoc());
         Row bottom = new Row(5.pt()).Fill();
-        bottom.Add((UiComponent) this._setAsDefaultToggle);
-        overclockPanel.Body.Add((UiComponent) bottom.PaddingLeftRight(10.pt()));
+        bottom.Add(this._setAsDefaultToggle);
+        overclockPanel.Body.Add(bottom.PaddingLeftRight(10.pt()));
 
-        this.Observe<Percent>(() => RainwaterHarvesterOverclockManager.GetOverclockRate(this.Entity)).Observe<bool>(() => RainwaterHarvesterOverclockManager.IsDefaultSourceEntity(this.Entity)).Do((Action<Percent, bool>)((overclockRate, isDefaultSource) =>
+        this.Observe<Percent>(() => RainwaterHarvesterOverclockManager.GetOverclockRate(this.Entity)).Observe<bool>(() => RainwaterHarvesterOverclockManager.IsDefaultSourceEntity(this.Entity)).Do((overclockRate, isDefaultSource) =>
         {
             // Rates that match no step fall back to step 0 (100%).
             int selectedStep = 0;
@@ -170,6 +170,6 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
             powerBar.State(overclockRate.IsPositive ? DisplayState.Positive : DisplayState.Muted);
             // Keeps the toggle in sync with the manager when the default source changes elsewhere.
             this._setAsDefaultToggle.Value(isDefaultSource);
-        }));
+        });
     }
 }
