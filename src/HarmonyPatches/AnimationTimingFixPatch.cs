@@ -100,8 +100,8 @@ namespace OverclockingMod.HarmonyPatches
                 // 超频情况下：处理时间缩短，但动画持续时间不变
                 // 需要加快动画速度以匹配新的处理时间
                 
-                double totalTicks = (double)animParams.TotalDuration.Ticks;
-                double processTicks = (double)currentProcessDuration.Ticks;
+                double totalTicks = animParams.TotalDuration.Ticks;
+                double processTicks = currentProcessDuration.Ticks;
                 
                 // 计算需要的动画速度
                 // 新速度 = 原速度 * (原持续时间 / 新持续时间)
