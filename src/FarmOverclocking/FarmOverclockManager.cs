@@ -220,7 +220,7 @@ namespace OverclockingMod.FarmOverclocking
                 Percent bonus = clockRate - Percent.Hundred;
                 // The entity id in the name keeps each farm's modifier distinct within the shared
                 // group.
-                var modifier = PropertyModifiers.Delta(bonus, $"OverclockingMod_FarmYield_{entityId}", MODIFIER_GROUP);
+                var modifier = PropertyModifiers.Delta(bonus, $"{MODIFIER_GROUP}_{entityId}", MODIFIER_GROUP);
                 s_farmYieldMultiplier.AddModifier(modifier);
                 s_entityModifiers[entityId] = modifier;
             }

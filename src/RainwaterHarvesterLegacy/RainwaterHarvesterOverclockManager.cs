@@ -73,7 +73,7 @@ public static class RainwaterHarvesterOverclockManager
         var baseWaterCollection = (PartialQuantity)waterCollectedPerDayField.GetValue(harvestingHelper);
 
         // First, normalize by dividing 100% by the clock rate applied so far
-        var normalizedWater = baseWaterCollection.ScaledBy(100.Percent() / GetOverclockRate(harvester));
+        var normalizedWater = baseWaterCollection.ScaledBy(Percent.Hundred / GetOverclockRate(harvester));
         // Then apply new clock rate
         var scaledWater = normalizedWater.ScaledBy(clockRate);
         waterCollectedPerDayField.SetValue(harvestingHelper, scaledWater);

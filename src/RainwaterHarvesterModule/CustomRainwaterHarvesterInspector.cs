@@ -118,9 +118,8 @@ internal class CustomRainwaterHarvesterInspector : BaseInspector<RainwaterHarves
         int[] values = new int[9] { 100, 200, 400, 600, 800, 1000, 1500, 2000, 3000 };
         this._overclockSlider = new EdictSlider(values.Length - 1, (int? step) => { }).OnValueChanged(step =>
         {
-            // The upper bound is hard-coded to the last index of values. It must change together
-            // with the array.
-            if (step >= 0 && step <= 8)
+            // The upper bound is the last index of values, the slider's top step.
+            if (step >= 0 && step <= values.Length - 1)
             {
                 RainwaterHarvesterOverclockManager.SetOverclockRate(this.Entity, values[step].Percent());
             }

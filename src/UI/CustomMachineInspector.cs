@@ -540,9 +540,9 @@ namespace OverclockingMod.UI
                     overclockPct.SetValue(level.ToString().AsLoc());
 
                     // Update bars
-                    powerBar.Value(level / 3000.Percent());
+                    powerBar.Value(level / OverclockManager.MAX_OVERCLOCK_RATE);
                     powerBar.State(speedFactor.IsPositive ? DisplayState.Positive : DisplayState.Muted);
-                    heatBar.Value(level / 3000.Percent());
+                    heatBar.Value(level / OverclockManager.MAX_OVERCLOCK_RATE);
 
                     // Update toggle states from stored data
                     powerToggle.Value(OverclockManager.GetPowerEnabled(this.Entity.Id));
