@@ -12,7 +12,7 @@ namespace OverclockingMod.HarmonyPatches
     [HarmonyPatch]
     public static class OreSortingPatches
     {
-        // 1. PowerRequired 补丁（解决特定实例不生效问题）
+        // PowerRequired 补丁
         [HarmonyPatch(typeof(OreSortingPlant), "Mafi.Core.Factory.ElectricPower.IElectricityConsumingEntity.get_PowerRequired")]
         [HarmonyPostfix]
         public static void PowerRequiredPostfix(ref OreSortingPlant __instance, ref Electricity __result)
@@ -36,7 +36,7 @@ namespace OverclockingMod.HarmonyPatches
             if (__result < Electricity.Zero) __result = Electricity.Zero;
         }
 
-        // 2. MaintenanceCosts 补丁（解决特定实例不生效问题）
+        // MaintenanceCosts 补丁
         [HarmonyPatch(typeof(OreSortingPlant), "Mafi.Core.Maintenance.IMaintainedEntity.get_MaintenanceCosts")]
         [HarmonyPostfix]
         public static void MaintenanceCostsPostfix(ref OreSortingPlant __instance, ref Mafi.Core.Maintenance.MaintenanceCosts __result)
@@ -77,7 +77,7 @@ namespace OverclockingMod.HarmonyPatches
             }
         }
 
-        // 3. WorkersNeeded 补丁（解决特定实例不生效问题）
+        // WorkersNeeded 补丁
         [HarmonyPatch(typeof(OreSortingPlant), "Mafi.Core.Population.IEntityWithWorkers.get_WorkersNeeded")]
         [HarmonyPostfix]
         public static void WorkersNeededPostfix(ref OreSortingPlant __instance, ref int __result)
@@ -90,7 +90,7 @@ namespace OverclockingMod.HarmonyPatches
             __result = OreSortingOverclockManager.GetNewWorkerCost(__instance, overclockRate);
         }
 
-        // 4. Capacity 补丁（解决特定实例不生效问题）
+        // Capacity 补丁
         [HarmonyPatch(typeof(OreSortingPlant), "Capacity", MethodType.Getter)]
         [HarmonyPostfix]
         public static void CapacityPostfix(ref OreSortingPlant __instance, ref Quantity __result)
@@ -102,7 +102,7 @@ namespace OverclockingMod.HarmonyPatches
             __result = OreSortingOverclockManager.GetNewCapacity(__instance, overclockRate);
         }
 
-        // 5. SortedPerDuration 补丁（解决特定实例不生效问题）
+        // SortedPerDuration 补丁
         [HarmonyPatch(typeof(OreSortingPlant), "SortedPerDuration", MethodType.Getter)]
         [HarmonyPostfix]
         public static void SortedPerDurationPostfix(ref OreSortingPlant __instance, ref Quantity __result)
@@ -114,7 +114,7 @@ namespace OverclockingMod.HarmonyPatches
             __result = OreSortingOverclockManager.GetNewSortedPerDuration(__instance, overclockRate);
         }
 
-        // 6. 删除实体时移除超频记录
+        // 删除实体时移除超频记录
         [HarmonyPatch(typeof(OreSortingPlant), "OnDestroy")]
         [HarmonyPostfix]
         public static void OnDestroyPostfix(ref OreSortingPlant __instance)

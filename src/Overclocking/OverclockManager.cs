@@ -156,7 +156,7 @@ public static class OverclockManager {
                 // 混合方案：保持 Machine 完整工作状态，只调整所有设置
                 try
                 {
-                    // 1. 调用 Machine 自己的方法设置基础速度倍率
+                    // 调用 Machine 自己的方法设置基础速度倍率
                     var setBaseSpeedFactorMethod = typeof(Machine).GetMethod(
                         "SetBaseSpeedFactor",
                         BindingFlags.Instance | BindingFlags.NonPublic);
