@@ -22,8 +22,8 @@ namespace OverclockingMod.Overclocking {
         /// becomes 1 tick, and 250 gives 2 ticks.
         /// </summary>
         public Duration GetMinPauseThreshold() {
-            int frames = Math.Max(1, MinPauseThresholdMs / 100);
-            return Duration.FromTicks(frames);
+            int ticks = Math.Max(1, MinPauseThresholdMs / 100);
+            return Duration.FromTicks(ticks);
         }
 
         public Percent GetMaxSafeOverclockPercent() {
