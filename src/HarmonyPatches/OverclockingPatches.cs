@@ -113,7 +113,7 @@ namespace OverclockingMod.HarmonyPatches
             
             // 修改runningTime属性（DurationDone属性，用于计算进度显示，属性仍需要正确的值）
             // 计算实际的超频持续时间增量
-            int overclockTicks = System.Math.Max(1, (int)overclockRate); // baseTime*[超频档位]
+            int overclockTicks = System.Math.Max(1, (int)overclockRate);
             // The float rate is a fraction and an update is one tick, so the ticks added per update
             // are the rate, truncated, and at least one. For example, 2.0 adds 2 ticks and 0.5 adds 1.
             Mafi.Duration overclockDuration = overclockTicks.Ticks();
